@@ -1,0 +1,3 @@
+namespace MapExplorer.App.ViewModels;
+
+public enum AppPhase { Picker, Map }

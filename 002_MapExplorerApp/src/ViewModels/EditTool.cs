@@ -1,0 +1,3 @@
+namespace MapExplorer.App.ViewModels;
+
+public enum EditTool { Paint, Fill, Copy, Paste, Picker }

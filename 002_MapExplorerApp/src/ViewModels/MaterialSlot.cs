@@ -1,0 +1,3 @@
+namespace MapExplorer.App.ViewModels;
+
+public enum MaterialSlot { Left, Right }

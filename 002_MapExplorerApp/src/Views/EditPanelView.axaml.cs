@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace MapExplorer.App.Views;
+
+public partial class EditPanelView : UserControl
+{
+    public EditPanelView()
+    {
+        InitializeComponent();
+    }
+}
