@@ -1,0 +1,99 @@
+using System.Numerics;
+using MapExplorer.Core.Nbt;
+
+namespace MapExplorer.Core.Chunk;
+
+/// <summary>A 1.18+ chunk with its sections' block and biome palettes unpacked.</summary>
+public sealed class ChunkData
+{
+    sealed record Section(NbtCompound States, NbtList Palette, int[] Blocks, string[] Biomes)
+    {
+        public bool Dirty;
+    }
+
+    readonly Section?[] _sections;
+    readonly int _bottom;
+
+    public ChunkData(NbtCompound root)
+    {
+        Root = root;
+        ChunkX = (int)root["xPos"];
+        ChunkZ = (int)root["zPos"];
+        var found = new Dictionary<int, Section>();
+        foreach (NbtCompound t in (NbtList)root["sections"])
+            if (t.TryGetValue("block_states", out var bs) && bs is NbtCompound st && t["biomes"] is NbtCompound bio)
+            {
+                var palette = (NbtList)st["palette"];
+                var biomes = ((NbtList)bio["palette"]).Cast<string>().ToArray();
+                found[(sbyte)t["Y"]] = new(st, palette, Unpack(st, 4096, Math.Max(4, Bits(palette.Count))),
+                    Unpack(bio, 64, Bits(biomes.Length)).Select(i => biomes[i]).ToArray());
+            }
+        _bottom = found.Count == 0 ? 0 : found.Keys.Min();
+        _sections = new Section?[found.Count == 0 ? 0 : found.Keys.Max() - _bottom + 1];
+        foreach (var (y, s) in found) _sections[y - _bottom] = s;
+    }
+
+    public NbtCompound Root { get; }
+    public int ChunkX { get; }
+    public int ChunkZ { get; }
+    public int MinY => _bottom * 16;
+    public int MaxY => MinY + _sections.Length * 16 - 1;
+    public bool IsDirty { get; set; }
+    public IEnumerable<string> BlockNames => _sections.SelectMany(s => s?.Palette ?? []).Select(Name).Distinct();
+
+    public static bool IsAir(string name) => name is "minecraft:air" or "minecraft:cave_air" or "minecraft:void_air";
+
+    static string Name(object entry) => (string)((NbtCompound)entry)["Name"];
+
+    Section? At(int y) => (y >> 4) - _bottom is var i && i >= 0 && i < _sections.Length ? _sections[i] : null;
+
+    public string GetBlock(int x, int y, int z) => At(y) is { } s ? Name(s.Palette[s.Blocks[(y & 15) * 256 + z * 16 + x]]) : "minecraft:air";
+
+    public void SetBlock(int x, int y, int z, string name)
+    {
+        if (At(y) is not { } s) return;
+        int p = s.Palette.FindIndex(e => Name(e) == name);
+        if (p < 0) s.Palette.Add(new NbtCompound { ["Name"] = name });
+        s.Blocks[(y & 15) * 256 + z * 16 + x] = p < 0 ? s.Palette.Count - 1 : p;
+        s.Dirty = IsDirty = true;
+    }
+
+    public string GetBiome(int x, int y, int z) => At(y)?.Biomes[(y & 15) / 4 * 16 + z / 4 * 4 + x / 4] ?? "";
+
+    public int GetTopY(int x, int z)
+    {
+        for (int y = MaxY; y >= MinY; y--)
+            if (At(y) is not { } s || s.Palette.All(p => IsAir(Name(p)))) y &= ~15;
+            else if (!IsAir(GetBlock(x, y, z))) return y;
+        return MinY - 1;
+    }
+
+    public NbtCompound ToNbt()
+    {
+        foreach (var s in _sections)
+            if (s is { Dirty: true })
+            {
+                if (s.Palette.Count > 1) s.States["data"] = Pack(s.Blocks, Math.Max(4, Bits(s.Palette.Count)));
+                s.Dirty = false;
+            }
+        return Root;
+    }
+
+    static int Bits(int count) => count <= 1 ? 0 : 32 - BitOperations.LeadingZeroCount((uint)count - 1);
+
+    static int[] Unpack(NbtCompound c, int n, int bits)
+    {
+        var v = new int[n];
+        if (c.TryGetValue("data", out var d) && bits > 0)
+            for (int i = 0, per = 64 / bits; i < n; i++)
+                v[i] = (int)((ulong)((long[])d)[i / per] >> i % per * bits & (1UL << bits) - 1);
+        return v;
+    }
+
+    static long[] Pack(int[] v, int bits)
+    {
+        var a = new long[(v.Length + 64 / bits - 1) / (64 / bits)];
+        for (int i = 0; i < v.Length; i++) a[i / (64 / bits)] |= (long)v[i] << i % (64 / bits) * bits;
+        return a;
+    }
+}

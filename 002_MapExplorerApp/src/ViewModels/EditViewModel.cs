@@ -1,0 +1,179 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using MapExplorer.App.Converters;
+using MapExplorer.Core.Chunk;
+using MapExplorer.Core.World;
+using MapExplorer.Rendering;
+
+namespace MapExplorer.App.ViewModels;
+
+public sealed partial class EditViewModel(MainWindowViewModel main) : ObservableObject
+{
+    record Change(ChunkData Chunk, int X, int Y, int Z, string Old, string New);
+
+    readonly Stack<List<Change>> _undo = new(), _redo = new();
+    List<Change>? _step;
+    string?[,] _clip = new string?[0, 0];
+    (int X, int Z) _start;
+    string _block = "";
+
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(IsPaintMode), nameof(IsFillMode), nameof(IsCopyMode), nameof(IsPasteMode), nameof(IsPickerMode))]
+    EditTool _tool;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(IsLeftSelecting), nameof(IsRightSelecting))]
+    MaterialSlot _selectingSlot;
+    [ObservableProperty] string _currentPaintBlock = "minecraft:stone";
+    [ObservableProperty] string _currentRightBlock = "minecraft:dirt";
+    [ObservableProperty] string _materialSearchText = "";
+    [ObservableProperty] MaterialOption[] _filteredMaterials = [];
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(HasRecentMaterials))] MaterialOption[] _recentMaterials = [];
+    [ObservableProperty] bool _hasClipboard;
+    [ObservableProperty] int _saveTotal;
+    [ObservableProperty] int _saveChunk;
+    [ObservableProperty] string? _saveProgressText;
+    [ObservableProperty] string? _saveStatus;
+
+    public bool IsPaintMode => Tool == EditTool.Paint;
+    public bool IsFillMode => Tool == EditTool.Fill;
+    public bool IsCopyMode => Tool == EditTool.Copy;
+    public bool IsPasteMode => Tool == EditTool.Paste;
+    public bool IsPickerMode => Tool == EditTool.Picker;
+    public bool IsLeftSelecting => SelectingSlot == MaterialSlot.Left;
+    public bool IsRightSelecting => SelectingSlot == MaterialSlot.Right;
+    public bool HasRecentMaterials => RecentMaterials.Length > 0;
+    bool CanUndo => _undo.Count > 0;
+    bool CanRedo => _redo.Count > 0;
+
+    [RelayCommand]
+    void SelectMode(EditTool tool) => Tool = tool;
+
+    [RelayCommand]
+    void SelectLeftSlot() => SelectingSlot = MaterialSlot.Left;
+
+    [RelayCommand]
+    void SelectRightSlot() => SelectingSlot = MaterialSlot.Right;
+
+    [RelayCommand]
+    void Pick(string name)
+    {
+        Assign(SelectingSlot, name);
+        RecentMaterials = [Option(name), .. RecentMaterials.Where(m => m.Label != name).Take(7)];
+    }
+
+    partial void OnMaterialSearchTextChanged(string value) => Filter();
+
+    public void Filter() => FilteredMaterials = main.Materials
+        .Where(m => m.Contains(MaterialSearchText, StringComparison.OrdinalIgnoreCase)).Select(Option).ToArray();
+
+    MaterialOption Option(string name) => new(name, BlockColorConverter.Brush(BlockColors.Get(name)), PickCommand);
+
+    void Assign(MaterialSlot slot, string name)
+    {
+        if (slot == MaterialSlot.Left) CurrentPaintBlock = name;
+        else CurrentRightBlock = name;
+    }
+
+    string? Block(int x, int z) => main.ChunkAt(x, z)?.GetBlock(x & 15, main.TargetY(x, z), z & 15);
+
+    /// <summary>The map's pointer: press, move and release at block (x, z); a press's button picks the slot.</summary>
+    public void Press(int x, int z, MaterialSlot slot)
+    {
+        (_start, _step) = ((x, z), []);
+        _block = slot == MaterialSlot.Left ? CurrentPaintBlock : CurrentRightBlock;
+        int y = main.TargetY(x, z);
+        var target = Block(x, z);
+        if (Tool == EditTool.Paint) Move(x, z);
+        else if (Tool == EditTool.Paste) Clip((i, j) => Set(x + i, main.TargetY(x + i, z + j), z + j, _clip[i, j]));
+        else if (Tool == EditTool.Picker && target != null) Assign(slot, target);
+        else if (Tool == EditTool.Fill)
+            for (var todo = new Stack<(int X, int Z)>([(x, z)]); target != _block && todo.TryPop(out var p);)
+                if (target != null && main.ChunkAt(p.X, p.Z)?.GetBlock(p.X & 15, y, p.Z & 15) == target)
+                {
+                    Set(p.X, y, p.Z, _block);
+                    todo.Push((p.X + 1, p.Z));
+                    todo.Push((p.X - 1, p.Z));
+                    todo.Push((p.X, p.Z + 1));
+                    todo.Push((p.X, p.Z - 1));
+                }
+    }
+
+    public void Move(int x, int z)
+    {
+        if (Tool == EditTool.Paint && _step != null && Set(x, main.TargetY(x, z), z, _block) is { } c) main.Redraw([c]);
+    }
+
+    public void Release(int x, int z)
+    {
+        if (Tool == EditTool.Copy)
+        {
+            int left = Math.Min(x, _start.X), top = Math.Min(z, _start.Z);
+            _clip = new string?[Math.Abs(x - _start.X) + 1, Math.Abs(z - _start.Z) + 1];
+            Clip((i, j) => _clip[i, j] = Block(left + i, top + j));
+            HasClipboard = true;
+        }
+        if (_step is { Count: > 0 })
+        {
+            _undo.Push(_step);
+            _redo.Clear();
+            Done(_step);
+        }
+        _step = null;
+    }
+
+    void Clip(Action<int, int> cell)
+    {
+        for (int i = 0; i < _clip.GetLength(0); i++)
+        for (int j = 0; j < _clip.GetLength(1); j++)
+            cell(i, j);
+    }
+
+    ChunkData? Set(int x, int y, int z, string? block)
+    {
+        if (block == null || main.ChunkAt(x, z) is not { } c || c.GetBlock(x & 15, y, z & 15) is var old && old == block) return null;
+        c.SetBlock(x & 15, y, z & 15, block);
+        _step!.Add(new(c, x & 15, y, z & 15, old, block));
+        return c;
+    }
+
+    [RelayCommand(CanExecute = nameof(CanUndo))]
+    void Undo() => Apply(_undo, _redo, c => c.Old);
+
+    [RelayCommand(CanExecute = nameof(CanRedo))]
+    void Redo() => Apply(_redo, _undo, c => c.New);
+
+    void Apply(Stack<List<Change>> from, Stack<List<Change>> to, Func<Change, string> block)
+    {
+        var step = from.Pop();
+        to.Push(step);
+        foreach (var c in step) c.Chunk.SetBlock(c.X, c.Y, c.Z, block(c));
+        Done(step);
+    }
+
+    void Done(List<Change> step)
+    {
+        main.Redraw(step.Select(c => c.Chunk).Distinct());
+        UndoCommand.NotifyCanExecuteChanged();
+        RedoCommand.NotifyCanExecuteChanged();
+    }
+
+    public static string Count(int n, string what) => $"{n} {what}{(n == 1 ? "" : "s")}";
+
+    [RelayCommand]
+    async Task Save()
+    {
+        var regions = main.Chunks.Values.Where(c => c.IsDirty).GroupBy(c => $"r.{c.ChunkX >> 5}.{c.ChunkZ >> 5}.mca").ToArray();
+        int total = SaveTotal = regions.Sum(g => g.Count()), done = 0;
+        IProgress<int> progress = new Progress<int>(n => (SaveChunk, SaveProgressText) = (n, $"{n}/{total} chunks"));
+        var folder = main.RegionFolder;
+        SaveStatus = null;
+        await Task.Run(() =>
+        {
+            foreach (var g in regions)
+            {
+                RegionFile.Write(Path.Combine(folder, g.Key), g);
+                foreach (var c in g) c.IsDirty = false;
+                progress.Report(done += g.Count());
+            }
+        });
+        SaveStatus = total == 0 ? "No changes to save" : $"Saved {Count(total, "chunk")} in {Count(regions.Length, "region file")}";
+    }
+}

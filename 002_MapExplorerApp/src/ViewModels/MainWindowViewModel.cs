@@ -1,0 +1,143 @@
+using System.Collections.Concurrent;
+using System.Runtime.InteropServices;
+using Avalonia;
+using Avalonia.Media.Imaging;
+using Avalonia.Platform;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using MapExplorer.App.Converters;
+using MapExplorer.Core.Chunk;
+using MapExplorer.Core.World;
+using MapExplorer.Rendering;
+
+namespace MapExplorer.App.ViewModels;
+
+public sealed partial class MainWindowViewModel : ObservableObject
+{
+    [ObservableProperty] AppPhase _phase;
+    [ObservableProperty] string _savesFolder = Path.Combine(Environment.GetFolderPath(OperatingSystem.IsWindows()
+        ? Environment.SpecialFolder.ApplicationData : Environment.SpecialFolder.UserProfile), ".minecraft", "saves");
+    [ObservableProperty] string[] _worlds = [];
+    [ObservableProperty] Dimension _dimension;
+    [ObservableProperty] WriteableBitmap? _map;
+    [ObservableProperty] string? _status;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(IsSurfaceMode), nameof(IsHeightmapMode), nameof(IsYSliceMode),
+        nameof(IsBiomeMode), nameof(IsSliceControlsVisible))]
+    LayerMode _mode;
+    [ObservableProperty] int _minY;
+    [ObservableProperty] int _maxY;
+    [ObservableProperty] bool _showOres;
+    [ObservableProperty] string? _cursorInfo;
+    string _world = "";
+    ChunkData[] _shown = [];
+    int[] _pixels = [];
+    int _width, _sliceY;
+
+    public MainWindowViewModel()
+    {
+        Edit = new EditViewModel(this);
+        OreOptions = BlockColors.Ores.Select(o => new OreOption(o.Name, o.Suffix, BlockColorConverter.Brush(o.Color))).ToArray();
+        foreach (var o in OreOptions) o.PropertyChanged += (_, _) => Redraw();
+        OnSavesFolderChanged(SavesFolder);
+    }
+
+    public EditViewModel Edit { get; }
+    public OreOption[] OreOptions { get; }
+    public Dimension[] Dimensions { get; } = Enum.GetValues<Dimension>();
+    public ConcurrentDictionary<(int ChunkX, int ChunkY), ChunkData> Chunks { get; private set; } = new();
+    public string[] Materials { get; private set; } = [];
+    public int Left { get; private set; }
+    public int Top { get; private set; }
+    public Task Loading { get; private set; } = Task.CompletedTask;
+    public bool IsSurfaceMode => Mode == LayerMode.Surface;
+    public bool IsHeightmapMode => Mode == LayerMode.Heightmap;
+    public bool IsYSliceMode => Mode == LayerMode.YSlice;
+    public bool IsBiomeMode => Mode == LayerMode.Biome;
+    public bool IsSliceControlsVisible => Mode == LayerMode.YSlice;
+    public string RegionFolder => Path.Combine(_world, Dimension switch { Dimension.Nether => "DIM-1", Dimension.End => "DIM1", _ => "" }, "region");
+
+    public int SliceY
+    {
+        get => _sliceY;
+        set
+        {
+            if (SetProperty(ref _sliceY, Math.Clamp(value, MinY, MaxY))) Redraw();
+        }
+    }
+
+    partial void OnSavesFolderChanged(string value) => Worlds = Directory.Exists(value)
+        ? Directory.GetDirectories(value).Where(d => File.Exists(Path.Combine(d, "level.dat"))).Select(d => Path.GetFileName(d)).Order().ToArray()
+        : [];
+
+    partial void OnDimensionChanged(Dimension value) => Loading = Load();
+    partial void OnModeChanged(LayerMode value) => Redraw();
+    partial void OnShowOresChanged(bool value) => Redraw();
+
+    [RelayCommand]
+    Task OpenWorld(string name)
+    {
+        _world = Path.Combine(SavesFolder, name);
+        Phase = AppPhase.Map;
+        return Loading = Load();
+    }
+
+    [RelayCommand]
+    void SetMode(LayerMode mode) => Mode = mode;
+
+    [RelayCommand]
+    void IncreaseY() => SliceY++;
+
+    [RelayCommand]
+    void DecreaseY() => SliceY--;
+
+    async Task Load()
+    {
+        Show(new());
+        var r = await RegionLoader.LoadAsync(RegionFolder, new Progress<LoadProgress>(p =>
+        {
+            Status = $"Loading {p.LoadedRegions}/{p.TotalRegions} regions, {p.LoadedChunks} chunks";
+            Show(p.Chunks);
+        }));
+        Show(r.Chunks);
+        Status = r.RegionCount == 0 ? $"No region files in {RegionFolder}"
+            : $"{EditViewModel.Count(r.Chunks.Count, "chunk")} from {EditViewModel.Count(r.RegionCount, "region")} in {r.ElapsedMs} ms";
+    }
+
+    void Show(ConcurrentDictionary<(int ChunkX, int ChunkY), ChunkData> chunks)
+    {
+        Chunks = chunks;
+        var all = _shown = chunks.Values.ToArray();
+        Materials = BlockColors.Names.Concat(all.SelectMany(c => c.BlockNames)).Distinct().Order().ToArray();
+        Edit.Filter();
+        Left = all.Length == 0 ? 0 : all.Min(c => c.ChunkX) * 16;
+        Top = all.Length == 0 ? 0 : all.Min(c => c.ChunkZ) * 16;
+        _width = all.Length == 0 ? 0 : all.Max(c => c.ChunkX) * 16 + 16 - Left;
+        _pixels = new int[all.Length == 0 ? 0 : _width * (all.Max(c => c.ChunkZ) * 16 + 16 - Top)];
+        (MaxY, MinY) = all.Length == 0 ? (MaxY, MinY) : (all.Max(c => c.MaxY), all.Min(c => c.MinY));
+        SliceY = _sliceY;
+        Redraw(all);
+    }
+
+    void Redraw() => Redraw(_shown);
+
+    public void Redraw(IEnumerable<ChunkData> chunks)
+    {
+        Map = null;
+        if (_pixels.Length == 0) return;
+        var ores = ShowOres ? OreOptions.Where(o => o.IsEnabled).Select(o => o.Suffix).ToArray() : [];
+        Parallel.ForEach(chunks, c => MapRenderer.RenderChunk(c, Mode, SliceY, ores, _pixels, _width, Left, Top));
+        var map = new WriteableBitmap(new PixelSize(_width, _pixels.Length / _width), new Vector(96, 96), PixelFormat.Bgra8888, AlphaFormat.Opaque);
+        using (var frame = map.Lock()) Marshal.Copy(_pixels, 0, frame.Address, _pixels.Length);
+        Map = map;
+    }
+
+    public ChunkData? ChunkAt(int x, int z) => Chunks.GetValueOrDefault((x >> 4, z >> 4));
+
+    public int TargetY(int x, int z) => Mode != LayerMode.YSlice && ChunkAt(x, z) is { } c ? c.GetTopY(x & 15, z & 15) : SliceY;
+
+    public void Hover(int x, int z)
+    {
+        int y = TargetY(x, z);
+        CursorInfo = ChunkAt(x, z) is { } c ? $"X {x}  Y {y}  Z {z}\n{c.GetBlock(x & 15, y, z & 15)}\n{c.GetBiome(x & 15, y, z & 15)}" : null;
+    }
+}

@@ -1,0 +1,59 @@
+#!/usr/bin/env python3
+# Stand-in for the game: writes a small Minecraft Java 1.18+ world (level.dat, Anvil region files)
+# for the map explorer to open, since the game can't run here. Usage: make-world.py FOLDER
+import gzip, math, os, struct, sys, zlib
+P = struct.pack
+
+def s(x): return P('>H', len(x.encode())) + x.encode()
+
+def p(t, v):  # NBT payload; a compound is {name: (tag, value)}, a list (tag, [values])
+    if t == 1: return P('>b', v)
+    if t == 3: return P('>i', v)
+    if t == 8: return s(v)
+    if t == 9: return bytes([v[0]]) + P('>i', len(v[1])) + b''.join(p(v[0], e) for e in v[1])
+    if t == 10: return b''.join(bytes([a]) + s(k) + p(a, b) for k, (a, b) in v.items()) + b'\0'
+    return P('>i%dq' % len(v), len(v), *v)
+
+def root(c): return b'\n' + s('') + p(10, c)
+
+def packed(values, least, tag):
+    pal = list(dict.fromkeys(values)); c = {'palette': (9, (tag, pal if tag == 8 else [{'Name': (8, n), **({'Properties': (10, {'snowy': (8, 'false')})} if n.endswith('grass_block') else {})} for n in pal]))}
+    if len(pal) > 1:
+        bits = max(least, (len(pal) - 1).bit_length()); per = 64 // bits; ix = {v: i for i, v in enumerate(pal)}; idx = [ix[v] for v in values]
+        c['data'] = (12, [(n := sum(x << j * bits for j, x in enumerate(idx[i:i + per]))) - (n >> 63 << 64) for i in range(0, len(idx), per)])
+    return (10, c)
+
+def chunk(cx, cz, sections, column, biome):
+    cols = [[column(cx * 16 + x, cz * 16 + z) for x in range(16)] for z in range(16)]
+    hi = max(max(c) for r in cols for c in r)
+    return root({'DataVersion': (3, 3465), 'xPos': (3, cx), 'zPos': (3, cz), 'Status': (8, 'minecraft:full'), 'sections': (9, (10, [{'Y': (1, sy),
+        'block_states': packed(['minecraft:air'] if sy * 16 > hi else [cols[z][x].get(sy * 16 + y, 'minecraft:air') for y in range(16) for z in range(16) for x in range(16)], 4, 10),
+        'biomes': packed([biome(cx * 16 + x * 4) for y in range(4) for z in range(4) for x in range(4)], 0, 8)} for sy in sections]))})
+
+def region(folder, column, biome, sections, chunks):
+    os.makedirs(folder, exist_ok=True); files = {}
+    for cx, cz in chunks: files.setdefault((cx >> 5, cz >> 5), []).append((cx, cz))
+    for (rx, rz), cs in files.items():
+        head = bytearray(8192); body = b''
+        for cx, cz in cs:
+            d = zlib.compress(chunk(cx, cz, sections, column, biome)); b = P('>iB', len(d) + 1, 2) + d; b += bytes(-len(b) % 4096)
+            i = ((cx & 31) + (cz & 31) * 32) * 4; head[i:i + 4] = P('>I', (2 + len(body) // 4096) << 8 | len(b) // 4096); body += b
+        open(os.path.join(folder, 'r.%d.%d.mca' % (rx, rz)), 'wb').write(head + body)
+
+# Overworld, chunks -6..5: hills around y 64 over water up to y 62; desert (sand) west of x 0, plains (grass) east;
+# in every chunk at local (x, z): coal_ore (2, 2) y 40, iron_ore (4, 4) y 10, deepslate_diamond_ore (6, 6) y -50.
+ORES = {(2, 2): (40, 'coal_ore'), (4, 4): (10, 'iron_ore'), (6, 6): (-50, 'deepslate_diamond_ore')}
+def overworld(x, z):
+    h = 64 + int(8 * math.sin(x / 11) + 6 * math.cos(z / 9))
+    c = {y: 'minecraft:' + ('bedrock' if y < -63 else 'deepslate' if y < 0 else 'stone' if y < h - 3 else 'dirt' if y < h else 'water' if y > h else 'sand' if x < 0 else 'grass_block') for y in range(-64, max(h + 1, 63))}
+    if (x & 15, z & 15) in ORES: y, n = ORES[x & 15, z & 15]; c[y] = 'minecraft:' + n
+    return c
+
+def flat(base, top, ore): return lambda x, z: {y: 'minecraft:' + ('bedrock' if y == 0 else ore if y == 20 and (x & 15, z & 15) == (8, 8) else top if y == 40 else base) for y in range(41)}
+
+out = sys.argv[1]; os.makedirs(out, exist_ok=True)
+with gzip.open(os.path.join(out, 'level.dat'), 'wb') as f: f.write(root({'Data': (10, {'LevelName': (8, os.path.basename(os.path.abspath(out))), 'version': (3, 19133)})}))
+small = [(x, z) for x in range(2) for z in range(2)]
+region(os.path.join(out, 'region'), overworld, lambda x: 'minecraft:desert' if x < 0 else 'minecraft:plains', range(-4, 20), [(x, z) for x in range(-6, 6) for z in range(-6, 6)])
+region(os.path.join(out, 'DIM-1', 'region'), flat('netherrack', 'lava', 'nether_quartz_ore'), lambda x: 'minecraft:nether_wastes', range(16), small)
+region(os.path.join(out, 'DIM1', 'region'), flat('end_stone', 'end_stone', 'end_stone'), lambda x: 'minecraft:the_end', range(16), small)
