@@ -16,44 +16,38 @@ def p(t, v):  # NBT payload; a compound is {name: (tag, value)}, a list (tag, [v
 
 def root(c): return b'\n' + s('') + p(10, c)
 
-def packed(values, least, tag):
-    pal = list(dict.fromkeys(values)); c = {'palette': (9, (tag, pal if tag == 8 else [{'Name': (8, n), **({'Properties': (10, {'snowy': (8, 'false')})} if n.endswith('grass_block') else {})} for n in pal]))}
-    if len(pal) > 1:
-        bits = max(least, (len(pal) - 1).bit_length()); per = 64 // bits; ix = {v: i for i, v in enumerate(pal)}; idx = [ix[v] for v in values]
-        c['data'] = (12, [(n := sum(x << j * bits for j, x in enumerate(idx[i:i + per]))) - (n >> 63 << 64) for i in range(0, len(idx), per)])
+def states(names):  # palette entries and 4+ bit indexes packed into longs, lowest bits first
+    pal = list(dict.fromkeys(names)); c = {'palette': (9, (10, [{'Name': (8, 'minecraft:' + n),
+        **({'Properties': (10, {'snowy': (8, 'false')})} if n == 'grass_block' else {})} for n in pal]))}
+    bits = max(4, (len(pal) - 1).bit_length()); per = 64 // bits; ix = [pal.index(n) for n in names]
+    if len(pal) > 1: c['data'] = (12, [(n := sum(x << j * bits for j, x in enumerate(ix[i:i + per]))) - (n >> 63 << 64) for i in range(0, 4096, per)])
     return (10, c)
 
-def chunk(cx, cz, sections, column, biome):
-    cols = [[column(cx * 16 + x, cz * 16 + z) for x in range(16)] for z in range(16)]
-    hi = max(max(c) for r in cols for c in r)
-    return root({'DataVersion': (3, 3465), 'xPos': (3, cx), 'zPos': (3, cz), 'Status': (8, 'minecraft:full'), 'sections': (9, (10, [{'Y': (1, sy),
-        'block_states': packed(['minecraft:air'] if sy * 16 > hi else [cols[z][x].get(sy * 16 + y, 'minecraft:air') for y in range(16) for z in range(16) for x in range(16)], 4, 10),
-        'biomes': packed([biome(cx * 16 + x * 4) for y in range(4) for z in range(4) for x in range(4)], 0, 8)} for sy in sections]))})
-
-def region(folder, column, biome, sections, chunks):
+def region(folder, column, biome, sections, xs):
     os.makedirs(folder, exist_ok=True); files = {}
-    for cx, cz in chunks: files.setdefault((cx >> 5, cz >> 5), []).append((cx, cz))
-    for (rx, rz), cs in files.items():
-        head = bytearray(8192); body = b''
-        for cx, cz in cs:
-            d = zlib.compress(chunk(cx, cz, sections, column, biome)); b = P('>iB', len(d) + 1, 2) + d; b += bytes(-len(b) % 4096)
-            i = ((cx & 31) + (cz & 31) * 32) * 4; head[i:i + 4] = P('>I', (2 + len(body) // 4096) << 8 | len(b) // 4096); body += b
-        open(os.path.join(folder, 'r.%d.%d.mca' % (rx, rz)), 'wb').write(head + body)
+    for cx in xs:
+        for cz in xs:
+            cols = [[column(cx * 16 + x, cz * 16 + z) for x in range(16)] for z in range(16)]
+            d = zlib.compress(root({'xPos': (3, cx), 'zPos': (3, cz), 'sections': (9, (10, [{'Y': (1, sy), 'biomes': (10, {'palette': (9, (8, [biome(cx)]))}),
+                'block_states': states([cols[z][x].get(sy * 16 + y, 'air') for y in range(16) for z in range(16) for x in range(16)] if sy < 5 else ['air'])} for sy in sections]))}))
+            head, body = files.setdefault((cx >> 5, cz >> 5), (bytearray(8192), bytearray()))
+            i = (cx & 31) * 4 + (cz & 31) * 128; head[i:i + 4] = P('>I', (2 + len(body) // 4096) << 8 | (len(d) + 4100) // 4096)
+            body += P('>iB', len(d) + 1, 2) + d + bytes(-(len(d) + 5) % 4096)
+    for (rx, rz), (head, body) in files.items(): open(f'{folder}/r.{rx}.{rz}.mca', 'wb').write(head + body)
 
 # Overworld, chunks -6..5: hills around y 64 over water up to y 62; desert (sand) west of x 0, plains (grass) east;
 # in every chunk at local (x, z): coal_ore (2, 2) y 40, iron_ore (4, 4) y 10, deepslate_diamond_ore (6, 6) y -50.
 ORES = {(2, 2): (40, 'coal_ore'), (4, 4): (10, 'iron_ore'), (6, 6): (-50, 'deepslate_diamond_ore')}
 def overworld(x, z):
     h = 64 + int(8 * math.sin(x / 11) + 6 * math.cos(z / 9))
-    c = {y: 'minecraft:' + ('bedrock' if y < -63 else 'deepslate' if y < 0 else 'stone' if y < h - 3 else 'dirt' if y < h else 'water' if y > h else 'sand' if x < 0 else 'grass_block') for y in range(-64, max(h + 1, 63))}
-    if (x & 15, z & 15) in ORES: y, n = ORES[x & 15, z & 15]; c[y] = 'minecraft:' + n
+    c = {y: 'bedrock' if y < -63 else 'deepslate' if y < 0 else 'stone' if y < h - 3 else 'dirt' if y < h else 'water' if y > h else 'sand' if x < 0 else 'grass_block' for y in range(-64, max(h + 1, 63))}
+    if (x & 15, z & 15) in ORES: y, n = ORES[x & 15, z & 15]; c[y] = n
     return c
 
-def flat(base, top, ore): return lambda x, z: {y: 'minecraft:' + ('bedrock' if y == 0 else ore if y == 20 and (x & 15, z & 15) == (8, 8) else top if y == 40 else base) for y in range(41)}
+def flat(base, top, ore): return lambda x, z: {y: 'bedrock' if y == 0 else ore if y == 20 and x % 16 == z % 16 == 8 else top if y == 40 else base for y in range(41)}
 
 out = sys.argv[1]; os.makedirs(out, exist_ok=True)
-with gzip.open(os.path.join(out, 'level.dat'), 'wb') as f: f.write(root({'Data': (10, {'LevelName': (8, os.path.basename(os.path.abspath(out))), 'version': (3, 19133)})}))
-small = [(x, z) for x in range(2) for z in range(2)]
-region(os.path.join(out, 'region'), overworld, lambda x: 'minecraft:desert' if x < 0 else 'minecraft:plains', range(-4, 20), [(x, z) for x in range(-6, 6) for z in range(-6, 6)])
-region(os.path.join(out, 'DIM-1', 'region'), flat('netherrack', 'lava', 'nether_quartz_ore'), lambda x: 'minecraft:nether_wastes', range(16), small)
-region(os.path.join(out, 'DIM1', 'region'), flat('end_stone', 'end_stone', 'end_stone'), lambda x: 'minecraft:the_end', range(16), small)
+with gzip.open(out + '/level.dat', 'wb') as f: f.write(root({'Data': (10, {'LevelName': (8, os.path.basename(os.path.abspath(out))), 'version': (3, 19133)})}))
+region(out + '/region', overworld, lambda cx: 'minecraft:desert' if cx < 0 else 'minecraft:plains', range(-4, 20), range(-6, 6))
+region(out + '/DIM-1/region', flat('netherrack', 'lava', 'nether_quartz_ore'), lambda cx: 'minecraft:nether_wastes', range(16), range(2))
+region(out + '/DIM1/region', flat('end_stone', 'end_stone', 'end_stone'), lambda cx: 'minecraft:the_end', range(16), range(2))

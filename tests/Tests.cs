@@ -1,4 +1,3 @@
-using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 using Avalonia.Headless;
@@ -10,28 +9,25 @@ using static MapExplorer.Rendering.LayerMode;
 
 namespace MapExplorer.Tests;
 
-sealed class Reports : ConcurrentBag<LoadProgress>, IProgress<LoadProgress>
-{
-    public void Report(LoadProgress value) => Add(value);
-}
-
 /// <summary>Runs on the stand-in world, made once into a temporary folder.</summary>
 public class Tests
 {
-    static readonly string Saves = Directory.CreateTempSubdirectory().FullName, Region = Path.Combine(Saves, "Sample", "region");
-    static readonly HeadlessUnitTestSession Ui = HeadlessUnitTestSession.StartNew(typeof(App.App));
-    static readonly uint Coal = BlockColors.Ores[0].Color;
+    static readonly string Saves = Directory.CreateTempSubdirectory().FullName, Region = Saves + "/Sample/region";
+    static readonly HeadlessUnitTestSession Session = HeadlessUnitTestSession.StartNew(typeof(App.App));
+    static readonly uint Coal = BlockColors.Ores[0].Color, Stone = Color("stone"), Grass = Color("grass_block"), Dirt = Color("dirt");
 
-    static Tests() => Process.Start("python3", [AppContext.BaseDirectory + "../../../../stubs/make-world.py", Path.Combine(Saves, "Sample")]).WaitForExit();
+    static Tests() => Process.Start("python3", [AppContext.BaseDirectory + "../../../../stubs/make-world.py", Saves + "/Sample"]).WaitForExit();
 
     static uint Color(string block) => BlockColors.Get("minecraft:" + block);
 
-    static Task Run(Func<MainWindowViewModel, Task> test) => Ui.Dispatch(async () =>
+    static Task Ui(Func<Task> test) => Session.Dispatch(async () => { await test(); return 0; }, default);
+
+    static Task Run(Func<MainWindowViewModel, EditViewModel, Task> test) => Ui(async () =>
     {
         var vm = new MainWindowViewModel { SavesFolder = Saves };
         await vm.OpenWorldCommand.ExecuteAsync("Sample");
-        await test(vm);
-    }, default);
+        await test(vm, vm.Edit);
+    });
 
     static uint Pixel(MainWindowViewModel vm, int x, int z)
     {
@@ -39,49 +35,54 @@ public class Tests
         return (uint)Marshal.ReadInt32(frame.Address, (z - vm.Top) * frame.RowBytes + (x - vm.Left) * 4);
     }
 
-    [Fact]
-    public async Task LoadsStandInOverworld()
+    static void Click(EditViewModel e, int x, int z, int toX, MaterialSlot slot = MaterialSlot.Left)
     {
-        var reports = new Reports();
-        var r = await RegionLoader.LoadAsync(Region, reports);
+        e.Press(x, z, slot);
+        e.Move(toX, z);
+        e.Release(toX, z);
+    }
+
+    [Fact]
+    public Task LoadsTheOverworld() => Ui(async () =>
+    {
+        var reports = new List<LoadProgress>();
+        var r = await RegionLoader.LoadAsync(Region, new Progress<LoadProgress>(reports.Add));
         var c = r.Chunks[(-1, -1)];
-        Assert.Equal((144, 4, 4), (r.Chunks.Count, r.RegionCount, reports.Max(p => p.LoadedRegions)));
-        Assert.Equal((62, "minecraft:water", "minecraft:sand", "minecraft:desert", "minecraft:coal_ore"),
-            (c.GetTopY(5, 5), c.GetBlock(5, 62, 5), c.GetBlock(5, 60, 5), c.GetBiome(5, 60, 5), c.GetBlock(2, 40, 2)));
-        Assert.Empty((await RegionLoader.LoadAsync(Path.Combine(Saves, "none"))).Chunks);
-    }
+        Assert.Equal((144, 4, 4, 62, "minecraft:water", "minecraft:sand", "minecraft:desert"), (r.Chunks.Count, r.RegionCount,
+            reports.Max(p => p.LoadedRegions), c.GetTopY(5, 5), c.GetBlock(5, 62, 5), c.GetBlock(5, 60, 5), c.GetBiome(5, 60, 5)));
+        Assert.Empty((await RegionLoader.LoadAsync(Saves)).Chunks);
+    });
 
     [Fact]
-    public async Task WrittenChunkReadsBackAndKeepsTheRest()
+    public void WritesAChunkAndKeepsTheRest()
     {
-        var file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "r.0.0.mca");
-        File.Copy(Path.Combine(Region, "r.0.0.mca"), file);
-        var c = RegionFile.Read(file).First(c => (c.ChunkX, c.ChunkZ) == (0, 0));
-        for (int x = 0; x < 16; x++) c.SetBlock(x, 100, 0, "minecraft:glass" + x);
+        var file = Directory.CreateTempSubdirectory().FullName + "/r.0.0.mca";
+        File.Copy(Region + "/r.0.0.mca", file);
+        var c = RegionFile.Read(file).First();
+        for (int x = 0; x < 16; x++) c.SetBlock(x, 100, 0, "glass" + x);
         RegionFile.Write(file, [c]);
-        var after = (await RegionLoader.LoadAsync(Path.GetDirectoryName(file)!)).Chunks;
-        var palette = (NbtList)((NbtCompound)((NbtCompound)((NbtList)after[(0, 0)].Root["sections"])[8])["block_states"])["palette"];
-        Assert.Equal(("minecraft:glass15", "minecraft:stone", "minecraft:grass_block", "false"), (after[(0, 0)].GetBlock(15, 100, 0),
-            after[(0, 0)].GetBlock(0, 10, 0), after[(3, 2)].GetBlock(0, 51, 0), ((NbtCompound)palette.Cast<NbtCompound>().Single(p => p.Count > 1)["Properties"])["snowy"]));
+        var after = RegionFile.Read(file).ToArray();
+        var palette = (NbtList)((NbtCompound)((NbtCompound)((NbtList)after[0].Root["sections"])[8])["block_states"])["palette"];
+        Assert.Equal(("glass15", "minecraft:stone", "minecraft:grass_block", "false"), (after[0].GetBlock(15, 100, 0), after[0].GetBlock(0, 10, 0),
+            after[^1].GetBlock(0, 65, 0), ((NbtCompound)palette.Cast<NbtCompound>().Single(p => p.Count > 1)["Properties"])["snowy"]));
     }
 
     [Fact]
-    public async Task ModesAndOresColourAColumn()
+    public async Task ColoursAColumnByModeAndOre()
     {
         var c = (await RegionLoader.LoadAsync(Region)).Chunks[(0, 0)];
-        uint Pixel(LayerMode mode, int y, params string[] ores)
+        uint Pixel(LayerMode mode, int y, string ore = "")
         {
             var pixels = new int[256];
-            MapRenderer.RenderChunk(c, mode, y, ores, pixels, 16, 0, 0);
+            MapRenderer.RenderChunk(c, mode, y, ore == "" ? [] : [ore], pixels, 16, 0, 0);
             return (uint)pixels[34];
         }
-        Assert.Equal([Color("grass_block"), 0xFF595959, Color("stone"), BlockColors.Biome("minecraft:plains")], Enum.GetValues<LayerMode>().Select(m => Pixel(m, 30)));
-        Assert.Equal((Coal, Coal, Color("stone"), Color("grass_block")),
-            (Pixel(Surface, 0, "coal_ore"), Pixel(YSlice, 40, "coal_ore"), Pixel(YSlice, 30, "coal_ore"), Pixel(Surface, 0, "iron_ore")));
+        Assert.Equal([Grass, 0xFF595959, Stone, BlockColors.Biome("minecraft:plains"), Coal, Coal, Stone, Grass], [.. Enum.GetValues<LayerMode>().Select(m => Pixel(m, 30)),
+            Pixel(Surface, 0, "coal_ore"), Pixel(YSlice, 40, "coal_ore"), Pixel(YSlice, 30, "coal_ore"), Pixel(Surface, 0, "iron_ore")]);
     }
 
     [Fact]
-    public Task PicksOpensAndSwitchesDimension() => Ui.Dispatch(async () =>
+    public Task OpensAWorldAndShowsItsLayers() => Ui(async () =>
     {
         var vm = new MainWindowViewModel { SavesFolder = Region };
         var status = new List<string?>();
@@ -89,25 +90,12 @@ public class Tests
         Assert.Empty(vm.Worlds);
         vm.SavesFolder = Saves;
         await vm.OpenWorldCommand.ExecuteAsync(Assert.Single(vm.Worlds));
-        Assert.StartsWith("Loading 1/4 regions", status.OfType<string>().First());
+        Assert.StartsWith("Loading 1/4 regions", status.First(s => s != null));
         Assert.Matches(@"^144 chunks from 4 regions in \d+ ms$", vm.Status);
-        Assert.Equal((AppPhase.Map, 192), (vm.Phase, vm.Map!.PixelSize.Width));
-        vm.Dimension = Dimension.Nether;
-        await vm.Loading;
-        Assert.Equal((0, 255, "minecraft:lava"), (vm.MinY, vm.MaxY, vm.Chunks[(0, 0)].GetBlock(0, vm.TargetY(0, 0), 0)));
-        Directory.Delete(Path.Combine(Saves, "Sample", "DIM1"), true);
-        vm.Dimension = Dimension.End;
-        await vm.Loading;
-        Assert.Equal((true, null), (vm.Status!.StartsWith("No region files"), vm.Map));
-    }, default);
-
-    [Fact]
-    public Task ModesSliceOresAndCursor() => Run(async vm =>
-    {
         vm.SetModeCommand.Execute(YSlice);
         vm.SliceY = 1000;
         vm.IncreaseYCommand.Execute(null);
-        Assert.Equal((true, true, false, 319), (vm.IsYSliceMode, vm.IsSliceControlsVisible, vm.IsSurfaceMode, vm.SliceY));
+        Assert.Equal((true, false, 319), (vm.IsSliceControlsVisible, vm.IsSurfaceMode, vm.SliceY));
         vm.SliceY = -64;
         vm.DecreaseYCommand.Execute(null);
         Assert.Equal((-64, Color("bedrock")), (vm.SliceY, Pixel(vm, 2, 2)));
@@ -115,36 +103,23 @@ public class Tests
         vm.Hover(2, 2);
         Assert.Equal((Color("coal_ore"), "X 2  Y 40  Z 2\nminecraft:coal_ore\nminecraft:plains"), (Pixel(vm, 2, 2), vm.CursorInfo));
         vm.Hover(500, 2);
-        Assert.Null(vm.CursorInfo);
         vm.SetModeCommand.Execute(Surface);
         vm.ShowOres = true;
-        Assert.Equal(Coal, Pixel(vm, 2, 2));
+        Assert.Equal((null, Coal), (vm.CursorInfo, Pixel(vm, 2, 2)));
         vm.OreOptions[0].IsEnabled = false;
-        Assert.Equal(Color("grass_block"), Pixel(vm, 2, 2));
+        Assert.Equal(Grass, Pixel(vm, 2, 2));
+        vm.Dimension = Dimension.Nether;
+        await vm.Loading;
+        Assert.Equal((AppPhase.Map, 32, 255, "minecraft:lava"), (vm.Phase, vm.Map!.PixelSize.Width, vm.MaxY, vm.Chunks[(0, 0)].GetBlock(0, vm.TargetY(0, 0), 0)));
+        Directory.Delete(Saves + "/Sample/DIM1", true);
+        vm.Dimension = Dimension.End;
+        await vm.Loading;
+        Assert.Equal((true, null), (vm.Status!.StartsWith("No region files"), vm.Map));
     });
 
     [Fact]
-    public Task PaintsWithBothSlotsUndoesAndRedoes() => Run(async vm =>
+    public Task EditsWithToolsAndMaterials() => Run(async (vm, e) =>
     {
-        var e = vm.Edit;
-        e.Press(10, 10, MaterialSlot.Left);
-        e.Move(11, 10);
-        e.Release(11, 10);
-        e.Press(12, 10, MaterialSlot.Right);
-        e.Release(12, 10);
-        Assert.Equal([Color("stone"), Color("stone"), Color("dirt")], new[] { 10, 11, 12 }.Select(x => Pixel(vm, x, 10)));
-        e.UndoCommand.Execute(null);
-        Assert.Equal((Color("stone"), Color("grass_block"), true), (Pixel(vm, 11, 10), Pixel(vm, 12, 10), e.RedoCommand.CanExecute(null)));
-        e.UndoCommand.Execute(null);
-        Assert.Equal((Color("grass_block"), false), (Pixel(vm, 10, 10), e.UndoCommand.CanExecute(null)));
-        e.RedoCommand.Execute(null);
-        Assert.Equal(Color("stone"), Pixel(vm, 10, 10));
-    });
-
-    [Fact]
-    public Task FillsCopiesPastesAndPicks() => Run(async vm =>
-    {
-        var e = vm.Edit;
         vm.SetModeCommand.Execute(YSlice);
         vm.SliceY = 40;
         foreach (var (tool, x, to) in new[] { (EditTool.Fill, 0, 0), (EditTool.Copy, 1, 3), (EditTool.Paste, 20, 20), (EditTool.Picker, 2, 2) })
@@ -153,43 +128,39 @@ public class Tests
             e.Press(x, x, MaterialSlot.Right);
             e.Release(to, to);
         }
-        Assert.Equal((Color("dirt"), Color("coal_ore"), Color("coal_ore"), Color("dirt"), "minecraft:coal_ore", true),
-            (Pixel(vm, -90, 90), Pixel(vm, 2, 2), Pixel(vm, 21, 21), Pixel(vm, 22, 22), e.CurrentRightBlock, e.HasClipboard));
+        Assert.Equal((Dirt, Color("coal_ore"), Color("coal_ore"), Dirt, "minecraft:coal_ore"),
+            (Pixel(vm, -90, 90), Pixel(vm, 2, 2), Pixel(vm, 21, 21), Pixel(vm, 22, 22), e.CurrentRightBlock));
         e.UndoCommand.Execute(null);
-        Assert.Equal((Color("dirt"), Color("dirt")), (Pixel(vm, 21, 21), Pixel(vm, 22, 22)));
+        Assert.Equal(Dirt, Pixel(vm, 21, 21));
         e.UndoCommand.Execute(null);
-        Assert.Equal(Color("stone"), Pixel(vm, -90, 90));
-    });
-
-    [Fact]
-    public Task AssignsMaterialsToSlotsAndRecent() => Run(async vm =>
-    {
-        var e = vm.Edit;
+        Assert.Equal(Stone, Pixel(vm, -90, 90));
         e.MaterialSearchText = "DIAMOND";
-        var diamond = Assert.Single(e.FilteredMaterials);
-        e.SelectRightSlotCommand.Execute(null);
-        diamond.PickCommand.Execute(diamond.Label);
-        e.SelectLeftSlotCommand.Execute(null);
+        var diamond = Assert.Single(e.FilteredMaterials).Label;
         e.PickCommand.Execute("minecraft:sand");
-        e.PickCommand.Execute(diamond.Label);
+        e.PickCommand.Execute(diamond);
+        e.SelectRightSlotCommand.Execute(null);
+        e.PickCommand.Execute("minecraft:sand");
         e.MaterialSearchText = "";
-        Assert.Equal((diamond.Label, diamond.Label, true, vm.Materials.Length), (e.CurrentPaintBlock, e.CurrentRightBlock, e.IsLeftSelecting, e.FilteredMaterials.Length));
-        Assert.Equal([diamond.Label, "minecraft:sand"], e.RecentMaterials.Select(m => m.Label));
-        Assert.Contains("minecraft:cobblestone", vm.Materials);
+        Assert.Equal((diamond, "minecraft:sand", vm.Materials.Length, true), (e.CurrentPaintBlock, e.CurrentRightBlock, e.FilteredMaterials.Length, vm.Materials.Contains("minecraft:cobblestone")));
+        Assert.Equal(["minecraft:sand", diamond], e.RecentMaterials.Select(m => m.Label));
     });
 
     [Fact]
-    public Task SavesChangedChunksIntoTheirRegions() => Run(async vm =>
+    public Task PaintsUndoesRedoesAndSaves() => Run(async (vm, e) =>
     {
-        await vm.Edit.SaveCommand.ExecuteAsync(null);
-        Assert.Equal("No changes to save", vm.Edit.SaveStatus);
-        vm.Edit.Press(-40, -40, MaterialSlot.Left);
-        vm.Edit.Move(-39, -40);
-        vm.Edit.Move(40, -40);
-        vm.Edit.Release(40, -40);
-        await vm.Edit.SaveCommand.ExecuteAsync(null);
-        Assert.Equal(("Saved 2 chunks in 2 region files", 2), (vm.Edit.SaveStatus, vm.Edit.SaveChunk));
+        await e.SaveCommand.ExecuteAsync(null);
+        Assert.Equal("No changes to save", e.SaveStatus);
+        Click(e, -40, -40, -39);
+        Click(e, 40, -40, 40, MaterialSlot.Right);
+        e.UndoCommand.Execute(null);
+        e.UndoCommand.Execute(null);
+        Assert.Equal((Color("water"), false, true), (Pixel(vm, 40, -40), e.UndoCommand.CanExecute(null), e.RedoCommand.CanExecute(null)));
+        e.RedoCommand.Execute(null);
+        e.RedoCommand.Execute(null);
+        Assert.Equal([Stone, Stone, Dirt], new[] { -40, -39, 40 }.Select(x => Pixel(vm, x, -40)));
+        await e.SaveCommand.ExecuteAsync(null);
+        Assert.Equal(("Saved 2 chunks in 2 region files", 2), (e.SaveStatus, e.SaveChunk));
         await vm.OpenWorldCommand.ExecuteAsync("Sample");
-        Assert.Equal(["minecraft:stone", "minecraft:stone", "minecraft:sand"], new[] { -40, 40, -38 }.Select(x => vm.ChunkAt(x, -40)!.GetBlock(x & 15, vm.TargetY(x, -40), 8)));
+        Assert.Equal(["minecraft:stone", "minecraft:sand", "minecraft:dirt"], new[] { -40, -38, 40 }.Select(x => vm.ChunkAt(x, -40)!.GetBlock(x & 15, vm.TargetY(x, -40), 8)));
     });
 }

@@ -13,7 +13,7 @@ public sealed partial class EditViewModel(MainWindowViewModel main) : Observable
 
     readonly Stack<List<Change>> _undo = new(), _redo = new();
     List<Change>? _step;
-    string?[,] _clip = new string?[0, 0];
+    (int X, int Z, string? Block)[] _clip = [];
     (int X, int Z) _start;
     string _block = "";
 
@@ -74,7 +74,7 @@ public sealed partial class EditViewModel(MainWindowViewModel main) : Observable
 
     string? Block(int x, int z) => main.ChunkAt(x, z)?.GetBlock(x & 15, main.TargetY(x, z), z & 15);
 
-    /// <summary>The map's pointer: press, move and release at block (x, z); a press's button picks the slot.</summary>
+    /// <summary>The map's pointer at block (x, z); the pressed button picks the slot.</summary>
     public void Press(int x, int z, MaterialSlot slot)
     {
         (_start, _step) = ((x, z), []);
@@ -82,18 +82,15 @@ public sealed partial class EditViewModel(MainWindowViewModel main) : Observable
         int y = main.TargetY(x, z);
         var target = Block(x, z);
         if (Tool == EditTool.Paint) Move(x, z);
-        else if (Tool == EditTool.Paste) Clip((i, j) => Set(x + i, main.TargetY(x + i, z + j), z + j, _clip[i, j]));
-        else if (Tool == EditTool.Picker && target != null) Assign(slot, target);
-        else if (Tool == EditTool.Fill)
-            for (var todo = new Stack<(int X, int Z)>([(x, z)]); target != _block && todo.TryPop(out var p);)
-                if (target != null && main.ChunkAt(p.X, p.Z)?.GetBlock(p.X & 15, y, p.Z & 15) == target)
-                {
-                    Set(p.X, y, p.Z, _block);
-                    todo.Push((p.X + 1, p.Z));
-                    todo.Push((p.X - 1, p.Z));
-                    todo.Push((p.X, p.Z + 1));
-                    todo.Push((p.X, p.Z - 1));
-                }
+        if (Tool == EditTool.Picker && target != null) Assign(slot, target);
+        if (Tool == EditTool.Paste)
+            foreach (var (i, j, block) in _clip) Set(x + i, main.TargetY(x + i, z + j), z + j, block);
+        for (var todo = new Stack<(int X, int Z)>([(x, z)]); Tool == EditTool.Fill && target != _block && todo.TryPop(out var p);)
+            if (target != null && main.ChunkAt(p.X, p.Z)?.GetBlock(p.X & 15, y, p.Z & 15) == target)
+            {
+                Set(p.X, y, p.Z, _block);
+                for (int d = 0; d < 4; d++) todo.Push((p.X + (d - 1) % 2, p.Z + (d - 2) % 2));
+            }
     }
 
     public void Move(int x, int z)
@@ -106,8 +103,8 @@ public sealed partial class EditViewModel(MainWindowViewModel main) : Observable
         if (Tool == EditTool.Copy)
         {
             int left = Math.Min(x, _start.X), top = Math.Min(z, _start.Z);
-            _clip = new string?[Math.Abs(x - _start.X) + 1, Math.Abs(z - _start.Z) + 1];
-            Clip((i, j) => _clip[i, j] = Block(left + i, top + j));
+            _clip = [.. from i in Enumerable.Range(left, Math.Abs(x - _start.X) + 1)
+                from j in Enumerable.Range(top, Math.Abs(z - _start.Z) + 1) select (i - left, j - top, Block(i, j))];
             HasClipboard = true;
         }
         if (_step is { Count: > 0 })
@@ -117,13 +114,6 @@ public sealed partial class EditViewModel(MainWindowViewModel main) : Observable
             Done(_step);
         }
         _step = null;
-    }
-
-    void Clip(Action<int, int> cell)
-    {
-        for (int i = 0; i < _clip.GetLength(0); i++)
-        for (int j = 0; j < _clip.GetLength(1); j++)
-            cell(i, j);
     }
 
     ChunkData? Set(int x, int y, int z, string? block)
@@ -160,16 +150,15 @@ public sealed partial class EditViewModel(MainWindowViewModel main) : Observable
     [RelayCommand]
     async Task Save()
     {
-        var regions = main.Chunks.Values.Where(c => c.IsDirty).GroupBy(c => $"r.{c.ChunkX >> 5}.{c.ChunkZ >> 5}.mca").ToArray();
+        var regions = main.Chunks.Values.Where(c => c.IsDirty).GroupBy(c => $"{main.RegionFolder}/r.{c.ChunkX >> 5}.{c.ChunkZ >> 5}.mca").ToArray();
         int total = SaveTotal = regions.Sum(g => g.Count()), done = 0;
         IProgress<int> progress = new Progress<int>(n => (SaveChunk, SaveProgressText) = (n, $"{n}/{total} chunks"));
-        var folder = main.RegionFolder;
         SaveStatus = null;
         await Task.Run(() =>
         {
             foreach (var g in regions)
             {
-                RegionFile.Write(Path.Combine(folder, g.Key), g);
+                RegionFile.Write(g.Key, g);
                 foreach (var c in g) c.IsDirty = false;
                 progress.Report(done += g.Count());
             }
