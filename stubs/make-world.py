@@ -6,7 +6,7 @@ P = struct.pack
 
 def s(x): return P('>H', len(x.encode())) + x.encode()
 
-def p(t, v):  # NBT payload; a compound is {name: (tag, value)}, a list (tag, [values])
+def p(t, v):  # NBT payload of tag t; a compound is {name: (tag, value)}, a list (tag, [values])
     if t == 1: return P('>b', v)
     if t == 3: return P('>i', v)
     if t == 8: return s(v)
@@ -16,19 +16,19 @@ def p(t, v):  # NBT payload; a compound is {name: (tag, value)}, a list (tag, [v
 
 def root(c): return b'\n' + s('') + p(10, c)
 
-def states(names):  # palette entries and 4+ bit indexes packed into longs, lowest bits first
+def states(names):  # palette and 4+ bit indexes packed into longs, lowest bits first
     pal = list(dict.fromkeys(names)); c = {'palette': (9, (10, [{'Name': (8, 'minecraft:' + n),
         **({'Properties': (10, {'snowy': (8, 'false')})} if n == 'grass_block' else {})} for n in pal]))}
     bits = max(4, (len(pal) - 1).bit_length()); per = 64 // bits; ix = [pal.index(n) for n in names]
     if len(pal) > 1: c['data'] = (12, [(n := sum(x << j * bits for j, x in enumerate(ix[i:i + per]))) - (n >> 63 << 64) for i in range(0, 4096, per)])
     return (10, c)
 
-def region(folder, column, biome, sections, xs):
+def region(folder, column, biomes, sections, xs):
     os.makedirs(folder, exist_ok=True); files = {}
     for cx in xs:
         for cz in xs:
             cols = [[column(cx * 16 + x, cz * 16 + z) for x in range(16)] for z in range(16)]
-            d = zlib.compress(root({'xPos': (3, cx), 'zPos': (3, cz), 'sections': (9, (10, [{'Y': (1, sy), 'biomes': (10, {'palette': (9, (8, [biome(cx)]))}),
+            d = zlib.compress(root({'xPos': (3, cx), 'zPos': (3, cz), 'sections': (9, (10, [{'Y': (1, sy), 'biomes': (10, {'palette': (9, (8, ['minecraft:' + biomes[cx >= 0]]))}),
                 'block_states': states([cols[z][x].get(sy * 16 + y, 'air') for y in range(16) for z in range(16) for x in range(16)] if sy < 5 else ['air'])} for sy in sections]))}))
             head, body = files.setdefault((cx >> 5, cz >> 5), (bytearray(8192), bytearray()))
             i = (cx & 31) * 4 + (cz & 31) * 128; head[i:i + 4] = P('>I', (2 + len(body) // 4096) << 8 | (len(d) + 4100) // 4096)
@@ -47,7 +47,7 @@ def overworld(x, z):
 def flat(base, top, ore): return lambda x, z: {y: 'bedrock' if y == 0 else ore if y == 20 and x % 16 == z % 16 == 8 else top if y == 40 else base for y in range(41)}
 
 out = sys.argv[1]; os.makedirs(out, exist_ok=True)
-with gzip.open(out + '/level.dat', 'wb') as f: f.write(root({'Data': (10, {'LevelName': (8, os.path.basename(os.path.abspath(out))), 'version': (3, 19133)})}))
-region(out + '/region', overworld, lambda cx: 'minecraft:desert' if cx < 0 else 'minecraft:plains', range(-4, 20), range(-6, 6))
-region(out + '/DIM-1/region', flat('netherrack', 'lava', 'nether_quartz_ore'), lambda cx: 'minecraft:nether_wastes', range(16), range(2))
-region(out + '/DIM1/region', flat('end_stone', 'end_stone', 'end_stone'), lambda cx: 'minecraft:the_end', range(16), range(2))
+with gzip.open(out + '/level.dat', 'wb') as f: f.write(root({'Data': (10, {'LevelName': (8, os.path.basename(os.path.abspath(out)))})}))
+region(out + '/region', overworld, ('desert', 'plains'), range(-4, 20), range(-6, 6))
+region(out + '/DIM-1/region', flat('netherrack', 'lava', 'nether_quartz_ore'), ['nether_wastes'] * 2, range(16), range(2))
+region(out + '/DIM1/region', flat('end_stone', 'end_stone', 'end_stone'), ['the_end'] * 2, range(16), range(2))

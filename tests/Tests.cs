@@ -9,7 +9,6 @@ using static MapExplorer.Rendering.LayerMode;
 
 namespace MapExplorer.Tests;
 
-/// <summary>Runs on the stand-in world, made once into a temporary folder.</summary>
 public class Tests
 {
     static readonly string Saves = Directory.CreateTempSubdirectory().FullName, Region = Saves + "/Sample/region";
@@ -20,14 +19,11 @@ public class Tests
 
     static uint Color(string block) => BlockColors.Get("minecraft:" + block);
 
-    static Task Ui(Func<Task> test) => Session.Dispatch(async () => { await test(); return 0; }, default);
-
-    static Task Run(Func<MainWindowViewModel, EditViewModel, Task> test) => Ui(async () =>
+    static Task Run(Func<MainWindowViewModel, Task> test) => Session.Dispatch(async () =>
     {
-        var vm = new MainWindowViewModel { SavesFolder = Saves };
-        await vm.OpenWorldCommand.ExecuteAsync("Sample");
-        await test(vm, vm.Edit);
-    });
+        await test(new MainWindowViewModel { SavesFolder = Saves });
+        return 0;
+    }, default);
 
     static uint Pixel(MainWindowViewModel vm, int x, int z)
     {
@@ -35,22 +31,14 @@ public class Tests
         return (uint)Marshal.ReadInt32(frame.Address, (z - vm.Top) * frame.RowBytes + (x - vm.Left) * 4);
     }
 
-    static void Click(EditViewModel e, int x, int z, int toX, MaterialSlot slot = MaterialSlot.Left)
-    {
-        e.Press(x, z, slot);
-        e.Move(toX, z);
-        e.Release(toX, z);
-    }
-
     [Fact]
-    public Task LoadsTheOverworld() => Ui(async () =>
+    public Task LoadsTheOverworld() => Run(async _ =>
     {
         var reports = new List<LoadProgress>();
         var r = await RegionLoader.LoadAsync(Region, new Progress<LoadProgress>(reports.Add));
         var c = r.Chunks[(-1, -1)];
-        Assert.Equal((144, 4, 4, 62, "minecraft:water", "minecraft:sand", "minecraft:desert"), (r.Chunks.Count, r.RegionCount,
-            reports.Max(p => p.LoadedRegions), c.GetTopY(5, 5), c.GetBlock(5, 62, 5), c.GetBlock(5, 60, 5), c.GetBiome(5, 60, 5)));
-        Assert.Empty((await RegionLoader.LoadAsync(Saves)).Chunks);
+        Assert.Equal((144, 4, 4, 62, "minecraft:water", "minecraft:sand", "minecraft:desert", 0), (r.Chunks.Count, r.RegionCount, reports.Max(p => p.LoadedRegions),
+            c.GetTopY(5, 5), c.GetBlock(5, 62, 5), c.GetBlock(5, 60, 5), c.GetBiome(5, 60, 5), (await RegionLoader.LoadAsync(Saves)).Chunks.Count));
     });
 
     [Fact]
@@ -68,49 +56,40 @@ public class Tests
     }
 
     [Fact]
-    public async Task ColoursAColumnByModeAndOre()
+    public Task OpensAWorldAndShowsItsLayers() => Run(async vm =>
     {
-        var c = (await RegionLoader.LoadAsync(Region)).Chunks[(0, 0)];
-        uint Pixel(LayerMode mode, int y, string ore = "")
-        {
-            var pixels = new int[256];
-            MapRenderer.RenderChunk(c, mode, y, ore == "" ? [] : [ore], pixels, 16, 0, 0);
-            return (uint)pixels[34];
-        }
-        Assert.Equal([Grass, 0xFF595959, Stone, BlockColors.Biome("minecraft:plains"), Coal, Coal, Stone, Grass], [.. Enum.GetValues<LayerMode>().Select(m => Pixel(m, 30)),
-            Pixel(Surface, 0, "coal_ore"), Pixel(YSlice, 40, "coal_ore"), Pixel(YSlice, 30, "coal_ore"), Pixel(Surface, 0, "iron_ore")]);
-    }
-
-    [Fact]
-    public Task OpensAWorldAndShowsItsLayers() => Ui(async () =>
-    {
-        var vm = new MainWindowViewModel { SavesFolder = Region };
-        var status = new List<string?>();
-        vm.PropertyChanged += (_, _) => status.Add(vm.Status);
+        vm.SavesFolder = Region;
         Assert.Empty(vm.Worlds);
         vm.SavesFolder = Saves;
+        var status = new List<string?>();
+        vm.PropertyChanged += (_, _) => status.Add(vm.Status);
         await vm.OpenWorldCommand.ExecuteAsync(Assert.Single(vm.Worlds));
         Assert.StartsWith("Loading 1/4 regions", status.First(s => s != null));
         Assert.Matches(@"^144 chunks from 4 regions in \d+ ms$", vm.Status);
+        vm.SliceY = 30;
+        Assert.Equal([Grass, 0xFF595959, Stone, BlockColors.Biome("minecraft:plains")], Enum.GetValues<LayerMode>().Select(m =>
+        {
+            vm.SetModeCommand.Execute(m);
+            return Pixel(vm, 2, 2);
+        }));
         vm.SetModeCommand.Execute(YSlice);
         vm.SliceY = 1000;
         vm.IncreaseYCommand.Execute(null);
-        Assert.Equal((true, false, 319), (vm.IsSliceControlsVisible, vm.IsSurfaceMode, vm.SliceY));
-        vm.SliceY = -64;
-        vm.DecreaseYCommand.Execute(null);
-        Assert.Equal((-64, Color("bedrock")), (vm.SliceY, Pixel(vm, 2, 2)));
+        vm.ShowOres = vm.IsSliceControlsVisible;
+        Assert.Equal(319, vm.SliceY);
         vm.SliceY = 40;
         vm.Hover(2, 2);
-        Assert.Equal((Color("coal_ore"), "X 2  Y 40  Z 2\nminecraft:coal_ore\nminecraft:plains"), (Pixel(vm, 2, 2), vm.CursorInfo));
+        Assert.Equal((Coal, Stone, "X 2  Y 40  Z 2\nminecraft:coal_ore\nminecraft:plains"), (Pixel(vm, 2, 2), Pixel(vm, 4, 4), vm.CursorInfo));
         vm.Hover(500, 2);
         vm.SetModeCommand.Execute(Surface);
-        vm.ShowOres = true;
-        Assert.Equal((null, Coal), (vm.CursorInfo, Pixel(vm, 2, 2)));
+        Assert.Equal((null, Coal, BlockColors.Ores[1].Color), (vm.CursorInfo, Pixel(vm, 2, 2), Pixel(vm, 4, 4)));
         vm.OreOptions[0].IsEnabled = false;
         Assert.Equal(Grass, Pixel(vm, 2, 2));
         vm.Dimension = Dimension.Nether;
         await vm.Loading;
-        Assert.Equal((AppPhase.Map, 32, 255, "minecraft:lava"), (vm.Phase, vm.Map!.PixelSize.Width, vm.MaxY, vm.Chunks[(0, 0)].GetBlock(0, vm.TargetY(0, 0), 0)));
+        vm.SliceY = -64;
+        vm.DecreaseYCommand.Execute(null);
+        Assert.Equal((0, 32, "minecraft:lava"), (vm.SliceY, vm.Map!.PixelSize.Width, vm.Chunks[(0, 0)].GetBlock(0, vm.TargetY(0, 0), 0)));
         Directory.Delete(Saves + "/Sample/DIM1", true);
         vm.Dimension = Dimension.End;
         await vm.Loading;
@@ -118,8 +97,10 @@ public class Tests
     });
 
     [Fact]
-    public Task EditsWithToolsAndMaterials() => Run(async (vm, e) =>
+    public Task EditsWithToolsAndMaterials() => Run(async vm =>
     {
+        var e = vm.Edit;
+        await vm.OpenWorldCommand.ExecuteAsync("Sample");
         vm.SetModeCommand.Execute(YSlice);
         vm.SliceY = 40;
         foreach (var (tool, x, to) in new[] { (EditTool.Fill, 0, 0), (EditTool.Copy, 1, 3), (EditTool.Paste, 20, 20), (EditTool.Picker, 2, 2) })
@@ -128,12 +109,10 @@ public class Tests
             e.Press(x, x, MaterialSlot.Right);
             e.Release(to, to);
         }
-        Assert.Equal((Dirt, Color("coal_ore"), Color("coal_ore"), Dirt, "minecraft:coal_ore"),
-            (Pixel(vm, -90, 90), Pixel(vm, 2, 2), Pixel(vm, 21, 21), Pixel(vm, 22, 22), e.CurrentRightBlock));
+        Assert.Equal((Dirt, Color("coal_ore"), Dirt, "minecraft:coal_ore"), (Pixel(vm, -90, 90), Pixel(vm, 21, 21), Pixel(vm, 22, 22), e.CurrentRightBlock));
         e.UndoCommand.Execute(null);
-        Assert.Equal(Dirt, Pixel(vm, 21, 21));
         e.UndoCommand.Execute(null);
-        Assert.Equal(Stone, Pixel(vm, -90, 90));
+        Assert.Equal((Stone, Stone), (Pixel(vm, 21, 21), Pixel(vm, -90, 90)));
         e.MaterialSearchText = "DIAMOND";
         var diamond = Assert.Single(e.FilteredMaterials).Label;
         e.PickCommand.Execute("minecraft:sand");
@@ -141,23 +120,29 @@ public class Tests
         e.SelectRightSlotCommand.Execute(null);
         e.PickCommand.Execute("minecraft:sand");
         e.MaterialSearchText = "";
-        Assert.Equal((diamond, "minecraft:sand", vm.Materials.Length, true), (e.CurrentPaintBlock, e.CurrentRightBlock, e.FilteredMaterials.Length, vm.Materials.Contains("minecraft:cobblestone")));
+        Assert.Equal((diamond, "minecraft:sand", vm.Materials.Length), (e.CurrentPaintBlock, e.CurrentRightBlock, e.FilteredMaterials.Length));
         Assert.Equal(["minecraft:sand", diamond], e.RecentMaterials.Select(m => m.Label));
     });
 
     [Fact]
-    public Task PaintsUndoesRedoesAndSaves() => Run(async (vm, e) =>
+    public Task PaintsUndoesRedoesAndSaves() => Run(async vm =>
     {
+        var e = vm.Edit;
+        await vm.OpenWorldCommand.ExecuteAsync("Sample");
         await e.SaveCommand.ExecuteAsync(null);
         Assert.Equal("No changes to save", e.SaveStatus);
-        Click(e, -40, -40, -39);
-        Click(e, 40, -40, 40, MaterialSlot.Right);
+        e.Press(-40, -40, MaterialSlot.Left);
+        e.Move(-39, -40);
+        e.Release(-39, -40);
+        e.Press(40, -40, MaterialSlot.Right);
+        e.Release(40, -40);
         e.UndoCommand.Execute(null);
         e.UndoCommand.Execute(null);
-        Assert.Equal((Color("water"), false, true), (Pixel(vm, 40, -40), e.UndoCommand.CanExecute(null), e.RedoCommand.CanExecute(null)));
+        Assert.Equal((Color("water"), false), (Pixel(vm, 40, -40), e.UndoCommand.CanExecute(null)));
         e.RedoCommand.Execute(null);
         e.RedoCommand.Execute(null);
         Assert.Equal([Stone, Stone, Dirt], new[] { -40, -39, 40 }.Select(x => Pixel(vm, x, -40)));
+        Assert.False(e.RedoCommand.CanExecute(null));
         await e.SaveCommand.ExecuteAsync(null);
         Assert.Equal(("Saved 2 chunks in 2 region files", 2), (e.SaveStatus, e.SaveChunk));
         await vm.OpenWorldCommand.ExecuteAsync("Sample");

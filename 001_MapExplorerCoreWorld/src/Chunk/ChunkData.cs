@@ -3,13 +3,9 @@ using MapExplorer.Core.Nbt;
 
 namespace MapExplorer.Core.Chunk;
 
-/// <summary>A 1.18+ chunk with its sections' block and biome palettes unpacked.</summary>
 public sealed class ChunkData
 {
-    sealed record Section(NbtCompound States, NbtList Palette, int[] Blocks, string[] Biomes)
-    {
-        public bool Dirty;
-    }
+    sealed record Section(NbtCompound States, NbtList Palette, int[] Blocks, string[] Biomes);
 
     readonly Section?[] _sections;
     readonly int _bottom;
@@ -55,7 +51,7 @@ public sealed class ChunkData
         int p = s.Palette.FindIndex(e => Name(e) == name);
         if (p < 0) s.Palette.Add(new NbtCompound { ["Name"] = name });
         s.Blocks[(y & 15) * 256 + z * 16 + x] = p < 0 ? s.Palette.Count - 1 : p;
-        s.Dirty = IsDirty = true;
+        IsDirty = true;
     }
 
     public string GetBiome(int x, int y, int z) => At(y)?.Biomes[(y & 15) / 4 * 16 + z / 4 * 4 + x / 4] ?? "";
@@ -71,11 +67,7 @@ public sealed class ChunkData
     public NbtCompound ToNbt()
     {
         foreach (var s in _sections)
-            if (s is { Dirty: true })
-            {
-                if (s.Palette.Count > 1) s.States["data"] = Pack(s.Blocks, Math.Max(4, Bits(s.Palette.Count)));
-                s.Dirty = false;
-            }
+            if (s?.Palette.Count > 1) s.States["data"] = Pack(s.Blocks, Math.Max(4, Bits(s.Palette.Count)));
         return Root;
     }
 

@@ -10,7 +10,6 @@ public sealed class NbtList : List<object>
     public byte ElementType;
 }
 
-/// <summary>Big-endian NBT; every tag kind is kept, so what is read writes back unchanged.</summary>
 public static class NbtIo
 {
     public static NbtCompound Read(Stream s)

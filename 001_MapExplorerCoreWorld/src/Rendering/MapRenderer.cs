@@ -8,17 +8,12 @@ public static class BlockColors
 {
     static readonly Dictionary<string, uint> Blocks = new()
     {
-        ["air"] = 0xFF101018, ["stone"] = 0xFF7D7D7D, ["deepslate"] = 0xFF4D4D55, ["bedrock"] = 0xFF2E2E2E,
-        ["dirt"] = 0xFF86603E, ["grass_block"] = 0xFF5D9B3A, ["sand"] = 0xFFDBD3A0, ["gravel"] = 0xFF857F7C,
-        ["water"] = 0xFF3F6FE0, ["lava"] = 0xFFE0641A, ["snow_block"] = 0xFFF2F8F8, ["oak_log"] = 0xFF6B5433,
-        ["oak_leaves"] = 0xFF3C7A24, ["cobblestone"] = 0xFF6E6E6E, ["netherrack"] = 0xFF6F3535, ["end_stone"] = 0xFFDBDE9E,
+        ["air"] = 0xFF101018, ["stone"] = 0xFF7D7D7D, ["deepslate"] = 0xFF4D4D55, ["bedrock"] = 0xFF2E2E2E, ["dirt"] = 0xFF86603E,
+        ["grass_block"] = 0xFF5D9B3A, ["sand"] = 0xFFDBD3A0, ["water"] = 0xFF3F6FE0, ["lava"] = 0xFFE0641A, ["snow_block"] = 0xFFF2F8F8,
+        ["oak_log"] = 0xFF6B5433, ["cobblestone"] = 0xFF6E6E6E, ["netherrack"] = 0xFF6F3535, ["end_stone"] = 0xFFDBDE9E,
     };
 
-    static readonly Dictionary<string, uint> Biomes = new()
-    {
-        ["plains"] = 0xFF8DB360, ["desert"] = 0xFFFA9418, ["forest"] = 0xFF056621, ["ocean"] = 0xFF000070,
-        ["nether_wastes"] = 0xFFBF3B3B, ["the_end"] = 0xFF8080FF,
-    };
+    static readonly Dictionary<string, uint> Biomes = new() { ["plains"] = 0xFF8DB360, ["desert"] = 0xFFFA9418, ["ocean"] = 0xFF000070 };
 
     public static readonly (string Name, string Suffix, uint Color)[] Ores =
     [
@@ -49,7 +44,9 @@ public static class MapRenderer
     public static void RenderChunk(ChunkData c, LayerMode mode, int sliceY, IReadOnlyCollection<string> oreSuffixes,
         int[] pixels, int width, int left, int top)
     {
-        var ores = BlockColors.Ores.Where(o => oreSuffixes.Contains(o.Suffix)).ToArray();
+        var ores = new Dictionary<string, uint>();
+        foreach (var o in BlockColors.Ores.Where(o => oreSuffixes.Contains(o.Suffix)))
+            foreach (var n in c.BlockNames.Where(n => n.EndsWith(o.Suffix, StringComparison.Ordinal))) ores[n] = o.Color;
         for (int i = 0; i < 256; i++)
         {
             int x = i & 15, z = i >> 4, y = c.GetTopY(x, z), bottom = mode == LayerMode.YSlice ? sliceY : c.MinY;
@@ -60,10 +57,10 @@ public static class MapRenderer
                 LayerMode.Biome => BlockColors.Biome(c.GetBiome(x, y, z)),
                 _ => BlockColors.Get(c.GetBlock(x, y, z)),
             };
-            for (y = mode == LayerMode.YSlice ? sliceY : y; ores.Length > 0 && y >= bottom; y--)
-                if (c.GetBlock(x, y, z) is var block && ores.FirstOrDefault(o => block.EndsWith(o.Suffix, StringComparison.Ordinal)) is { Name: not null } ore)
+            for (y = mode == LayerMode.YSlice ? sliceY : y; ores.Count > 0 && y >= bottom; y--)
+                if (ores.TryGetValue(c.GetBlock(x, y, z), out var ore))
                 {
-                    color = ore.Color;
+                    color = ore;
                     break;
                 }
             pixels[(c.ChunkZ * 16 + z - top) * width + c.ChunkX * 16 + x - left] = (int)color;

@@ -7,7 +7,6 @@ using static System.Buffers.Binary.BinaryPrimitives;
 
 namespace MapExplorer.Core.World;
 
-/// <summary>An Anvil region file (r.X.Z.mca): a table of 1024 chunks in 4096-byte sectors.</summary>
 public static class RegionFile
 {
     static byte[]?[] Blobs(byte[] f) => Enumerable.Range(0, Math.Min(1024, f.Length / 4))
@@ -57,7 +56,6 @@ public static class RegionFile
 
 public static class RegionLoader
 {
-    /// <summary>Reads every r.*.mca of the folder in parallel; a missing folder gives an empty result.</summary>
     public static async Task<LoadResult> LoadAsync(string regionFolder, IProgress<LoadProgress>? progress = null)
     {
         var watch = Stopwatch.StartNew();

@@ -27,10 +27,8 @@ public sealed partial class EditViewModel(MainWindowViewModel main) : Observable
     [ObservableProperty] MaterialOption[] _filteredMaterials = [];
     [ObservableProperty, NotifyPropertyChangedFor(nameof(HasRecentMaterials))] MaterialOption[] _recentMaterials = [];
     [ObservableProperty] bool _hasClipboard;
-    [ObservableProperty] int _saveTotal;
-    [ObservableProperty] int _saveChunk;
-    [ObservableProperty] string? _saveProgressText;
-    [ObservableProperty] string? _saveStatus;
+    [ObservableProperty] int _saveTotal, _saveChunk;
+    [ObservableProperty] string? _saveProgressText, _saveStatus;
 
     public bool IsPaintMode => Tool == EditTool.Paint;
     public bool IsFillMode => Tool == EditTool.Fill;
@@ -43,14 +41,9 @@ public sealed partial class EditViewModel(MainWindowViewModel main) : Observable
     bool CanUndo => _undo.Count > 0;
     bool CanRedo => _redo.Count > 0;
 
-    [RelayCommand]
-    void SelectMode(EditTool tool) => Tool = tool;
-
-    [RelayCommand]
-    void SelectLeftSlot() => SelectingSlot = MaterialSlot.Left;
-
-    [RelayCommand]
-    void SelectRightSlot() => SelectingSlot = MaterialSlot.Right;
+    [RelayCommand] void SelectMode(EditTool tool) => Tool = tool;
+    [RelayCommand] void SelectLeftSlot() => SelectingSlot = MaterialSlot.Left;
+    [RelayCommand] void SelectRightSlot() => SelectingSlot = MaterialSlot.Right;
 
     [RelayCommand]
     void Pick(string name)
@@ -74,7 +67,6 @@ public sealed partial class EditViewModel(MainWindowViewModel main) : Observable
 
     string? Block(int x, int z) => main.ChunkAt(x, z)?.GetBlock(x & 15, main.TargetY(x, z), z & 15);
 
-    /// <summary>The map's pointer at block (x, z); the pressed button picks the slot.</summary>
     public void Press(int x, int z, MaterialSlot slot)
     {
         (_start, _step) = ((x, z), []);
@@ -95,7 +87,11 @@ public sealed partial class EditViewModel(MainWindowViewModel main) : Observable
 
     public void Move(int x, int z)
     {
-        if (Tool == EditTool.Paint && _step != null && Set(x, main.TargetY(x, z), z, _block) is { } c) main.Redraw([c]);
+        if (Tool != EditTool.Paint || _step == null) return;
+        int n = Math.Max(Math.Abs(x - _start.X), Math.Abs(z - _start.Z)), d = Math.Max(n, 1);
+        var line = Enumerable.Range(n == 0 ? 0 : 1, d).Select(i => (X: _start.X + (x - _start.X) * i / d, Z: _start.Z + (z - _start.Z) * i / d));
+        main.Redraw(line.Select(p => Set(p.X, main.TargetY(p.X, p.Z), p.Z, _block)).OfType<ChunkData>().Distinct().ToArray());
+        _start = (x, z);
     }
 
     public void Release(int x, int z)
@@ -124,11 +120,8 @@ public sealed partial class EditViewModel(MainWindowViewModel main) : Observable
         return c;
     }
 
-    [RelayCommand(CanExecute = nameof(CanUndo))]
-    void Undo() => Apply(_undo, _redo, c => c.Old);
-
-    [RelayCommand(CanExecute = nameof(CanRedo))]
-    void Redo() => Apply(_redo, _undo, c => c.New);
+    [RelayCommand(CanExecute = nameof(CanUndo))] void Undo() => Apply(_undo, _redo, c => c.Old);
+    [RelayCommand(CanExecute = nameof(CanRedo))] void Redo() => Apply(_redo, _undo, c => c.New);
 
     void Apply(Stack<List<Change>> from, Stack<List<Change>> to, Func<Change, string> block)
     {

@@ -20,14 +20,12 @@ public sealed partial class MainWindowViewModel : ObservableObject
     [ObservableProperty] string[] _worlds = [];
     [ObservableProperty] Dimension _dimension;
     [ObservableProperty] WriteableBitmap? _map;
-    [ObservableProperty] string? _status;
     [ObservableProperty, NotifyPropertyChangedFor(nameof(IsSurfaceMode), nameof(IsHeightmapMode), nameof(IsYSliceMode),
         nameof(IsBiomeMode), nameof(IsSliceControlsVisible))]
     LayerMode _mode;
-    [ObservableProperty] int _minY;
-    [ObservableProperty] int _maxY;
+    [ObservableProperty] int _minY, _maxY;
     [ObservableProperty] bool _showOres;
-    [ObservableProperty] string? _cursorInfo;
+    [ObservableProperty] string? _status, _cursorInfo;
     string _world = "";
     ChunkData[] _shown = [];
     int[] _pixels = [];
@@ -66,7 +64,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
     }
 
     partial void OnSavesFolderChanged(string value) => Worlds = Directory.Exists(value)
-        ? Directory.GetDirectories(value).Where(d => File.Exists(Path.Combine(d, "level.dat"))).Select(d => Path.GetFileName(d)).Order().ToArray()
+        ? [.. Directory.GetDirectories(value).Where(d => File.Exists(d + "/level.dat")).Select(d => Path.GetFileName(d)).Order()]
         : [];
 
     partial void OnDimensionChanged(Dimension value) => Loading = Load();
@@ -106,26 +104,26 @@ public sealed partial class MainWindowViewModel : ObservableObject
     void Show(ConcurrentDictionary<(int ChunkX, int ChunkY), ChunkData> chunks)
     {
         Chunks = chunks;
-        var all = _shown = chunks.Values.ToArray();
-        Materials = BlockColors.Names.Concat(all.SelectMany(c => c.BlockNames)).Distinct().Order().ToArray();
+        _shown = [.. chunks.Values];
+        Materials = [.. BlockColors.Names.Concat(_shown.SelectMany(c => c.BlockNames)).Distinct().Order()];
         Edit.Filter();
-        Left = all.Length == 0 ? 0 : all.Min(c => c.ChunkX) * 16;
-        Top = all.Length == 0 ? 0 : all.Min(c => c.ChunkZ) * 16;
-        _width = all.Length == 0 ? 0 : all.Max(c => c.ChunkX) * 16 + 16 - Left;
-        _pixels = new int[all.Length == 0 ? 0 : _width * (all.Max(c => c.ChunkZ) * 16 + 16 - Top)];
-        (MaxY, MinY) = all.Length == 0 ? (MaxY, MinY) : (all.Max(c => c.MaxY), all.Min(c => c.MinY));
+        _pixels = [];
+        if (_shown.Length > 0)
+        {
+            (Left, Top, MinY, MaxY) = (_shown.Min(c => c.ChunkX) * 16, _shown.Min(c => c.ChunkZ) * 16, _shown.Min(c => c.MinY), _shown.Max(c => c.MaxY));
+            _width = _shown.Max(c => c.ChunkX) * 16 + 16 - Left;
+            _pixels = new int[_width * (_shown.Max(c => c.ChunkZ) * 16 + 16 - Top)];
+        }
         SliceY = _sliceY;
-        Redraw(all);
+        Redraw();
     }
 
-    void Redraw() => Redraw(_shown);
-
-    public void Redraw(IEnumerable<ChunkData> chunks)
+    public void Redraw(IEnumerable<ChunkData>? chunks = null)
     {
         Map = null;
         if (_pixels.Length == 0) return;
         var ores = ShowOres ? OreOptions.Where(o => o.IsEnabled).Select(o => o.Suffix).ToArray() : [];
-        Parallel.ForEach(chunks, c => MapRenderer.RenderChunk(c, Mode, SliceY, ores, _pixels, _width, Left, Top));
+        Parallel.ForEach(chunks ?? _shown, c => MapRenderer.RenderChunk(c, Mode, SliceY, ores, _pixels, _width, Left, Top));
         var map = new WriteableBitmap(new PixelSize(_width, _pixels.Length / _width), new Vector(96, 96), PixelFormat.Bgra8888, AlphaFormat.Opaque);
         using (var frame = map.Lock()) Marshal.Copy(_pixels, 0, frame.Address, _pixels.Length);
         Map = map;
