@@ -19,50 +19,27 @@ public class Tests
 
     static uint Color(string block) => BlockColors.Get("minecraft:" + block);
 
-    static Task Run(Func<MainWindowViewModel, Task> test) => Session.Dispatch(async () =>
+    static Task Run(Func<MainWindowViewModel, EditViewModel, Task> test) => Session.Dispatch(async () =>
     {
-        await test(new MainWindowViewModel { SavesFolder = Saves });
+        var vm = new MainWindowViewModel { SavesFolder = Saves };
+        await test(vm, vm.Edit);
         return 0;
     }, default);
 
-    static uint Pixel(MainWindowViewModel vm, int x, int z)
+    static uint Pixel(MainWindowViewModel vm, int x, int z = 2)
     {
         using var frame = vm.Map!.Lock();
         return (uint)Marshal.ReadInt32(frame.Address, (z - vm.Top) * frame.RowBytes + (x - vm.Left) * 4);
     }
 
     [Fact]
-    public Task LoadsTheOverworld() => Run(async _ =>
+    public Task OpensAWorldAndShowsItsLayers() => Run(async (vm, _) =>
     {
-        var reports = new List<LoadProgress>();
-        var r = await RegionLoader.LoadAsync(Region, new Progress<LoadProgress>(reports.Add));
-        var c = r.Chunks[(-1, -1)];
-        Assert.Equal((144, 4, 4, 62, "minecraft:water", "minecraft:sand", "minecraft:desert", 0), (r.Chunks.Count, r.RegionCount, reports.Max(p => p.LoadedRegions),
-            c.GetTopY(5, 5), c.GetBlock(5, 62, 5), c.GetBlock(5, 60, 5), c.GetBiome(5, 60, 5), (await RegionLoader.LoadAsync(Saves)).Chunks.Count));
-    });
-
-    [Fact]
-    public void WritesAChunkAndKeepsTheRest()
-    {
-        var file = Directory.CreateTempSubdirectory().FullName + "/r.0.0.mca";
-        File.Copy(Region + "/r.0.0.mca", file);
-        var c = RegionFile.Read(file).First();
-        for (int x = 0; x < 16; x++) c.SetBlock(x, 100, 0, "glass" + x);
-        RegionFile.Write(file, [c]);
-        var after = RegionFile.Read(file).ToArray();
-        var palette = (NbtList)((NbtCompound)((NbtCompound)((NbtList)after[0].Root["sections"])[8])["block_states"])["palette"];
-        Assert.Equal(("glass15", "minecraft:stone", "minecraft:grass_block", "false"), (after[0].GetBlock(15, 100, 0), after[0].GetBlock(0, 10, 0),
-            after[^1].GetBlock(0, 65, 0), ((NbtCompound)palette.Cast<NbtCompound>().Single(p => p.Count > 1)["Properties"])["snowy"]));
-    }
-
-    [Fact]
-    public Task OpensAWorldAndShowsItsLayers() => Run(async vm =>
-    {
+        var status = new List<string?>();
+        vm.PropertyChanged += (_, _) => status.Add(vm.Status);
         vm.SavesFolder = Region;
         Assert.Empty(vm.Worlds);
         vm.SavesFolder = Saves;
-        var status = new List<string?>();
-        vm.PropertyChanged += (_, _) => status.Add(vm.Status);
         await vm.OpenWorldCommand.ExecuteAsync(Assert.Single(vm.Worlds));
         Assert.StartsWith("Loading 1/4 regions", status.First(s => s != null));
         Assert.Matches(@"^144 chunks from 4 regions in \d+ ms$", vm.Status);
@@ -70,21 +47,23 @@ public class Tests
         Assert.Equal([Grass, 0xFF595959, Stone, BlockColors.Biome("minecraft:plains")], Enum.GetValues<LayerMode>().Select(m =>
         {
             vm.SetModeCommand.Execute(m);
-            return Pixel(vm, 2, 2);
+            return Pixel(vm, 2);
         }));
         vm.SetModeCommand.Execute(YSlice);
         vm.SliceY = 1000;
         vm.IncreaseYCommand.Execute(null);
-        vm.ShowOres = vm.IsSliceControlsVisible;
-        Assert.Equal(319, vm.SliceY);
+        Assert.Equal((true, 319), (vm.IsSliceControlsVisible, vm.SliceY));
         vm.SliceY = 40;
+        vm.ShowOres = true;
         vm.Hover(2, 2);
-        Assert.Equal((Coal, Stone, "X 2  Y 40  Z 2\nminecraft:coal_ore\nminecraft:plains"), (Pixel(vm, 2, 2), Pixel(vm, 4, 4), vm.CursorInfo));
+        Assert.Equal((Coal, Stone, "X 2  Y 40  Z 2\nminecraft:coal_ore\nminecraft:plains"), (Pixel(vm, 2), Pixel(vm, 4, 4), vm.CursorInfo));
+        vm.SliceY = 60;
+        vm.Hover(-11, -11);
+        Assert.Equal("X -11  Y 60  Z -11\nminecraft:sand\nminecraft:desert", vm.CursorInfo);
         vm.Hover(500, 2);
         vm.SetModeCommand.Execute(Surface);
-        Assert.Equal((null, Coal, BlockColors.Ores[1].Color), (vm.CursorInfo, Pixel(vm, 2, 2), Pixel(vm, 4, 4)));
-        vm.OreOptions[0].IsEnabled = false;
-        Assert.Equal(Grass, Pixel(vm, 2, 2));
+        vm.OreOptions[1].IsEnabled = false;
+        Assert.Equal((null, Coal, Grass), (vm.CursorInfo, Pixel(vm, 2), Pixel(vm, 4, 4)));
         vm.Dimension = Dimension.Nether;
         await vm.Loading;
         vm.SliceY = -64;
@@ -97,9 +76,8 @@ public class Tests
     });
 
     [Fact]
-    public Task EditsWithToolsAndMaterials() => Run(async vm =>
+    public Task EditsWithToolsAndMaterials() => Run(async (vm, e) =>
     {
-        var e = vm.Edit;
         await vm.OpenWorldCommand.ExecuteAsync("Sample");
         vm.SetModeCommand.Execute(YSlice);
         vm.SliceY = 40;
@@ -125,27 +103,27 @@ public class Tests
     });
 
     [Fact]
-    public Task PaintsUndoesRedoesAndSaves() => Run(async vm =>
+    public Task PaintsUndoesRedoesAndSaves() => Run(async (vm, e) =>
     {
-        var e = vm.Edit;
         await vm.OpenWorldCommand.ExecuteAsync("Sample");
         await e.SaveCommand.ExecuteAsync(null);
         Assert.Equal("No changes to save", e.SaveStatus);
-        e.Press(-40, -40, MaterialSlot.Left);
-        e.Move(-39, -40);
-        e.Release(-39, -40);
-        e.Press(40, -40, MaterialSlot.Right);
-        e.Release(40, -40);
+        e.Press(-40, 2, MaterialSlot.Left);
+        e.Move(-37, 2);
+        e.Release(-37, 2);
+        e.Press(40, 2, MaterialSlot.Right);
+        e.Release(40, 2);
         e.UndoCommand.Execute(null);
         e.UndoCommand.Execute(null);
-        Assert.Equal((Color("water"), false), (Pixel(vm, 40, -40), e.UndoCommand.CanExecute(null)));
+        Assert.Equal((Color("sand"), false), (Pixel(vm, -38), e.UndoCommand.CanExecute(null)));
         e.RedoCommand.Execute(null);
         e.RedoCommand.Execute(null);
-        Assert.Equal([Stone, Stone, Dirt], new[] { -40, -39, 40 }.Select(x => Pixel(vm, x, -40)));
-        Assert.False(e.RedoCommand.CanExecute(null));
+        Assert.Equal((Stone, Dirt, false), (Pixel(vm, -38), Pixel(vm, 40), e.RedoCommand.CanExecute(null)));
         await e.SaveCommand.ExecuteAsync(null);
         Assert.Equal(("Saved 2 chunks in 2 region files", 2), (e.SaveStatus, e.SaveChunk));
         await vm.OpenWorldCommand.ExecuteAsync("Sample");
-        Assert.Equal(["minecraft:stone", "minecraft:sand", "minecraft:dirt"], new[] { -40, -38, 40 }.Select(x => vm.ChunkAt(x, -40)!.GetBlock(x & 15, vm.TargetY(x, -40), 8)));
+        Assert.Equal(["minecraft:stone", "minecraft:sand", "minecraft:dirt", "minecraft:grass_block"], new[] { -38, -36, 40, 20 }.Select(x => vm.ChunkAt(x, 2)!.GetBlock(x & 15, vm.TargetY(x, 2), 2)));
+        var sections = ((NbtList)vm.ChunkAt(40, 2)!.Root["sections"]).Cast<NbtCompound>().Select(s => (NbtList)((NbtCompound)s["block_states"])["palette"]);
+        Assert.Equal("false", ((NbtCompound)sections.SelectMany(p => p.Cast<NbtCompound>()).First(p => p.Count > 1)["Properties"])["snowy"]);
     });
 }

@@ -21,9 +21,7 @@ public sealed partial class EditViewModel(MainWindowViewModel main) : Observable
     EditTool _tool;
     [ObservableProperty, NotifyPropertyChangedFor(nameof(IsLeftSelecting), nameof(IsRightSelecting))]
     MaterialSlot _selectingSlot;
-    [ObservableProperty] string _currentPaintBlock = "minecraft:stone";
-    [ObservableProperty] string _currentRightBlock = "minecraft:dirt";
-    [ObservableProperty] string _materialSearchText = "";
+    [ObservableProperty] string _currentPaintBlock = "minecraft:stone", _currentRightBlock = "minecraft:dirt", _materialSearchText = "";
     [ObservableProperty] MaterialOption[] _filteredMaterials = [];
     [ObservableProperty, NotifyPropertyChangedFor(nameof(HasRecentMaterials))] MaterialOption[] _recentMaterials = [];
     [ObservableProperty] bool _hasClipboard;
@@ -54,8 +52,7 @@ public sealed partial class EditViewModel(MainWindowViewModel main) : Observable
 
     partial void OnMaterialSearchTextChanged(string value) => Filter();
 
-    public void Filter() => FilteredMaterials = main.Materials
-        .Where(m => m.Contains(MaterialSearchText, StringComparison.OrdinalIgnoreCase)).Select(Option).ToArray();
+    public void Filter() => FilteredMaterials = [.. main.Materials.Where(m => m.Contains(MaterialSearchText, StringComparison.OrdinalIgnoreCase)).Select(Option)];
 
     MaterialOption Option(string name) => new(name, BlockColorConverter.Brush(BlockColors.Get(name)), PickCommand);
 
@@ -76,11 +73,11 @@ public sealed partial class EditViewModel(MainWindowViewModel main) : Observable
         if (Tool == EditTool.Paint) Move(x, z);
         if (Tool == EditTool.Picker && target != null) Assign(slot, target);
         if (Tool == EditTool.Paste)
-            foreach (var (i, j, block) in _clip) Set(x + i, main.TargetY(x + i, z + j), z + j, block);
+            foreach (var (i, j, block) in _clip) Set(x + i, z + j, block);
         for (var todo = new Stack<(int X, int Z)>([(x, z)]); Tool == EditTool.Fill && target != _block && todo.TryPop(out var p);)
             if (target != null && main.ChunkAt(p.X, p.Z)?.GetBlock(p.X & 15, y, p.Z & 15) == target)
             {
-                Set(p.X, y, p.Z, _block);
+                Set(p.X, p.Z, _block, y);
                 for (int d = 0; d < 4; d++) todo.Push((p.X + (d - 1) % 2, p.Z + (d - 2) % 2));
             }
     }
@@ -89,8 +86,8 @@ public sealed partial class EditViewModel(MainWindowViewModel main) : Observable
     {
         if (Tool != EditTool.Paint || _step == null) return;
         int n = Math.Max(Math.Abs(x - _start.X), Math.Abs(z - _start.Z)), d = Math.Max(n, 1);
-        var line = Enumerable.Range(n == 0 ? 0 : 1, d).Select(i => (X: _start.X + (x - _start.X) * i / d, Z: _start.Z + (z - _start.Z) * i / d));
-        main.Redraw(line.Select(p => Set(p.X, main.TargetY(p.X, p.Z), p.Z, _block)).OfType<ChunkData>().Distinct().ToArray());
+        main.Redraw(Enumerable.Range(n == 0 ? 0 : 1, d)
+            .Select(i => Set(_start.X + (x - _start.X) * i / d, _start.Z + (z - _start.Z) * i / d, _block)).OfType<ChunkData>().Distinct().ToArray());
         _start = (x, z);
     }
 
@@ -107,32 +104,37 @@ public sealed partial class EditViewModel(MainWindowViewModel main) : Observable
         {
             _undo.Push(_step);
             _redo.Clear();
-            Done(_step);
+            Apply(_step, c => c.New);
         }
         _step = null;
     }
 
-    ChunkData? Set(int x, int y, int z, string? block)
+    ChunkData? Set(int x, int z, string? block, int? y = null)
     {
-        if (block == null || main.ChunkAt(x, z) is not { } c || c.GetBlock(x & 15, y, z & 15) is var old && old == block) return null;
-        c.SetBlock(x & 15, y, z & 15, block);
-        _step!.Add(new(c, x & 15, y, z & 15, old, block));
+        int at = y ?? main.TargetY(x, z);
+        if (block == null || main.ChunkAt(x, z) is not { } c || c.GetBlock(x & 15, at, z & 15) is var old && old == block) return null;
+        c.SetBlock(x & 15, at, z & 15, block);
+        _step!.Add(new(c, x & 15, at, z & 15, old, block));
         return c;
     }
 
-    [RelayCommand(CanExecute = nameof(CanUndo))] void Undo() => Apply(_undo, _redo, c => c.Old);
-    [RelayCommand(CanExecute = nameof(CanRedo))] void Redo() => Apply(_redo, _undo, c => c.New);
-
-    void Apply(Stack<List<Change>> from, Stack<List<Change>> to, Func<Change, string> block)
+    [RelayCommand(CanExecute = nameof(CanUndo))]
+    void Undo()
     {
-        var step = from.Pop();
-        to.Push(step);
-        foreach (var c in step) c.Chunk.SetBlock(c.X, c.Y, c.Z, block(c));
-        Done(step);
+        _redo.Push(_undo.Pop());
+        Apply(_redo.Peek(), c => c.Old);
     }
 
-    void Done(List<Change> step)
+    [RelayCommand(CanExecute = nameof(CanRedo))]
+    void Redo()
     {
+        _undo.Push(_redo.Pop());
+        Apply(_undo.Peek(), c => c.New);
+    }
+
+    void Apply(List<Change> step, Func<Change, string> block)
+    {
+        foreach (var c in step) c.Chunk.SetBlock(c.X, c.Y, c.Z, block(c));
         main.Redraw(step.Select(c => c.Chunk).Distinct());
         UndoCommand.NotifyCanExecuteChanged();
         RedoCommand.NotifyCanExecuteChanged();

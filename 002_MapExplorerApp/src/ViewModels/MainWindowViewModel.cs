@@ -34,13 +34,12 @@ public sealed partial class MainWindowViewModel : ObservableObject
     public MainWindowViewModel()
     {
         Edit = new EditViewModel(this);
-        OreOptions = BlockColors.Ores.Select(o => new OreOption(o.Name, o.Suffix, BlockColorConverter.Brush(o.Color))).ToArray();
         foreach (var o in OreOptions) o.PropertyChanged += (_, _) => Redraw();
         OnSavesFolderChanged(SavesFolder);
     }
 
     public EditViewModel Edit { get; }
-    public OreOption[] OreOptions { get; }
+    public OreOption[] OreOptions { get; } = [.. BlockColors.Ores.Select(o => new OreOption(o.Name, o.Suffix, BlockColorConverter.Brush(o.Color)))];
     public Dimension[] Dimensions { get; } = Enum.GetValues<Dimension>();
     public ConcurrentDictionary<(int ChunkX, int ChunkY), ChunkData> Chunks { get; private set; } = new();
     public string[] Materials { get; private set; } = [];
@@ -64,8 +63,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
     }
 
     partial void OnSavesFolderChanged(string value) => Worlds = Directory.Exists(value)
-        ? [.. Directory.GetDirectories(value).Where(d => File.Exists(d + "/level.dat")).Select(d => Path.GetFileName(d)).Order()]
-        : [];
+        ? [.. Directory.GetDirectories(value).Where(d => File.Exists(d + "/level.dat")).Select(d => Path.GetFileName(d)).Order()] : [];
 
     partial void OnDimensionChanged(Dimension value) => Loading = Load();
     partial void OnModeChanged(LayerMode value) => Redraw();
@@ -79,14 +77,9 @@ public sealed partial class MainWindowViewModel : ObservableObject
         return Loading = Load();
     }
 
-    [RelayCommand]
-    void SetMode(LayerMode mode) => Mode = mode;
-
-    [RelayCommand]
-    void IncreaseY() => SliceY++;
-
-    [RelayCommand]
-    void DecreaseY() => SliceY--;
+    [RelayCommand] void SetMode(LayerMode mode) => Mode = mode;
+    [RelayCommand] void IncreaseY() => SliceY++;
+    [RelayCommand] void DecreaseY() => SliceY--;
 
     async Task Load()
     {
@@ -103,8 +96,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
     void Show(ConcurrentDictionary<(int ChunkX, int ChunkY), ChunkData> chunks)
     {
-        Chunks = chunks;
-        _shown = [.. chunks.Values];
+        _shown = [.. (Chunks = chunks).Values];
         Materials = [.. BlockColors.Names.Concat(_shown.SelectMany(c => c.BlockNames)).Distinct().Order()];
         Edit.Filter();
         _pixels = [];
@@ -133,9 +125,6 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
     public int TargetY(int x, int z) => Mode != LayerMode.YSlice && ChunkAt(x, z) is { } c ? c.GetTopY(x & 15, z & 15) : SliceY;
 
-    public void Hover(int x, int z)
-    {
-        int y = TargetY(x, z);
-        CursorInfo = ChunkAt(x, z) is { } c ? $"X {x}  Y {y}  Z {z}\n{c.GetBlock(x & 15, y, z & 15)}\n{c.GetBiome(x & 15, y, z & 15)}" : null;
-    }
+    public void Hover(int x, int z) => CursorInfo = ChunkAt(x, z) is { } c && TargetY(x, z) is var y
+        ? $"X {x}  Y {y}  Z {z}\n{c.GetBlock(x & 15, y, z & 15)}\n{c.GetBiome(x & 15, y, z & 15)}" : null;
 }
