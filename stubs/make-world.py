@@ -17,9 +17,8 @@ def p(t, v):  # NBT payload of tag t; a compound is {name: (tag, value)}, a list
 def root(c): return b'\n' + s('') + p(10, c)
 
 def states(names):  # palette and 4+ bit indexes packed into longs, lowest bits first
-    pal = list(dict.fromkeys(names)); c = {'palette': (9, (10, [{'Name': (8, 'minecraft:' + n),
-        **({'Properties': (10, {'snowy': (8, 'false')})} if n == 'grass_block' else {})} for n in pal]))}
-    bits = max(4, (len(pal) - 1).bit_length()); per = 64 // bits; ix = [pal.index(n) for n in names]
+    pal = list(dict.fromkeys(names)); bits = max(4, (len(pal) - 1).bit_length()); per = 64 // bits; ix = [pal.index(n) for n in names]
+    c = {'palette': (9, (10, [{'Name': (8, 'minecraft:' + n), **({'Properties': (10, {'snowy': (8, 'false')})} if n == 'grass_block' else {})} for n in pal]))}
     if len(pal) > 1: c['data'] = (12, [(n := sum(x << j * bits for j, x in enumerate(ix[i:i + per]))) - (n >> 63 << 64) for i in range(0, 4096, per)])
     return (10, c)
 
@@ -30,10 +29,10 @@ def region(folder, column, biomes, sections, xs):
             cols = [[column(cx * 16 + x, cz * 16 + z) for x in range(16)] for z in range(16)]
             d = zlib.compress(root({'xPos': (3, cx), 'zPos': (3, cz), 'sections': (9, (10, [{'Y': (1, sy), 'biomes': (10, {'palette': (9, (8, ['minecraft:' + biomes[cx >= 0]]))}),
                 'block_states': states([cols[z][x].get(sy * 16 + y, 'air') for y in range(16) for z in range(16) for x in range(16)] if sy < 5 else ['air'])} for sy in sections]))}))
-            head, body = files.setdefault((cx >> 5, cz >> 5), (bytearray(8192), bytearray()))
+            head, body = files.setdefault(f'{folder}/r.{cx >> 5}.{cz >> 5}.mca', (bytearray(8192), bytearray()))
             i = (cx & 31) * 4 + (cz & 31) * 128; head[i:i + 4] = P('>I', (2 + len(body) // 4096) << 8 | (len(d) + 4100) // 4096)
             body += P('>iB', len(d) + 1, 2) + d + bytes(-(len(d) + 5) % 4096)
-    for (rx, rz), (head, body) in files.items(): open(f'{folder}/r.{rx}.{rz}.mca', 'wb').write(head + body)
+    for name, (head, body) in files.items(): open(name, 'wb').write(head + body)
 
 # Overworld, chunks -6..5: hills around y 64 over water up to y 62; desert (sand) west of x 0, plains (grass) east;
 # in every chunk at local (x, z): coal_ore (2, 2) y 40, iron_ore (4, 4) y 10, deepslate_diamond_ore (6, 6) y -50.

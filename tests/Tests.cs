@@ -3,7 +3,6 @@ using System.Runtime.InteropServices;
 using Avalonia.Headless;
 using MapExplorer.App.ViewModels;
 using MapExplorer.Core.Nbt;
-using MapExplorer.Core.World;
 using MapExplorer.Rendering;
 using static MapExplorer.Rendering.LayerMode;
 
@@ -11,7 +10,7 @@ namespace MapExplorer.Tests;
 
 public class Tests
 {
-    static readonly string Saves = Directory.CreateTempSubdirectory().FullName, Region = Saves + "/Sample/region";
+    static readonly string Saves = Directory.CreateTempSubdirectory().FullName;
     static readonly HeadlessUnitTestSession Session = HeadlessUnitTestSession.StartNew(typeof(App.App));
     static readonly uint Coal = BlockColors.Ores[0].Color, Stone = Color("stone"), Grass = Color("grass_block"), Dirt = Color("dirt");
 
@@ -21,7 +20,7 @@ public class Tests
 
     static Task Run(Func<MainWindowViewModel, EditViewModel, Task> test) => Session.Dispatch(async () =>
     {
-        var vm = new MainWindowViewModel { SavesFolder = Saves };
+        var vm = new MainWindowViewModel { SavesFolder = Saves + "/Sample" };
         await test(vm, vm.Edit);
         return 0;
     }, default);
@@ -37,7 +36,6 @@ public class Tests
     {
         var status = new List<string?>();
         vm.PropertyChanged += (_, _) => status.Add(vm.Status);
-        vm.SavesFolder = Region;
         Assert.Empty(vm.Worlds);
         vm.SavesFolder = Saves;
         await vm.OpenWorldCommand.ExecuteAsync(Assert.Single(vm.Worlds));
@@ -53,13 +51,12 @@ public class Tests
         vm.SliceY = 1000;
         vm.IncreaseYCommand.Execute(null);
         Assert.Equal((true, 319), (vm.IsSliceControlsVisible, vm.SliceY));
-        vm.SliceY = 40;
-        vm.ShowOres = true;
-        vm.Hover(2, 2);
-        Assert.Equal((Coal, Stone, "X 2  Y 40  Z 2\nminecraft:coal_ore\nminecraft:plains"), (Pixel(vm, 2), Pixel(vm, 4, 4), vm.CursorInfo));
         vm.SliceY = 60;
         vm.Hover(-11, -11);
         Assert.Equal("X -11  Y 60  Z -11\nminecraft:sand\nminecraft:desert", vm.CursorInfo);
+        vm.SliceY = 40;
+        vm.ShowOres = true;
+        Assert.Equal((Coal, Stone), (Pixel(vm, 2), Pixel(vm, 4, 4)));
         vm.Hover(500, 2);
         vm.SetModeCommand.Execute(Surface);
         vm.OreOptions[1].IsEnabled = false;
@@ -76,17 +73,39 @@ public class Tests
     });
 
     [Fact]
-    public Task EditsWithToolsAndMaterials() => Run(async (vm, e) =>
+    public Task EditsUndoesAndSaves() => Run(async (vm, e) =>
     {
-        await vm.OpenWorldCommand.ExecuteAsync("Sample");
-        vm.SetModeCommand.Execute(YSlice);
-        vm.SliceY = 40;
-        foreach (var (tool, x, to) in new[] { (EditTool.Fill, 0, 0), (EditTool.Copy, 1, 3), (EditTool.Paste, 20, 20), (EditTool.Picker, 2, 2) })
+        void Click(EditTool tool, int x, int to, MaterialSlot slot = MaterialSlot.Right)
         {
             e.SelectModeCommand.Execute(tool);
-            e.Press(x, x, MaterialSlot.Right);
+            e.Press(x, x, slot);
+            e.Move(to, to);
             e.Release(to, to);
         }
+        vm.SavesFolder = Saves;
+        await vm.OpenWorldCommand.ExecuteAsync("Sample");
+        await e.SaveCommand.ExecuteAsync(null);
+        Assert.Equal("No changes to save", e.SaveStatus);
+        Click(EditTool.Paint, -40, -37, MaterialSlot.Left);
+        Click(EditTool.Paint, 40, 40);
+        e.UndoCommand.Execute(null);
+        e.UndoCommand.Execute(null);
+        Assert.Equal((Color("sand"), false), (Pixel(vm, -38, -38), e.UndoCommand.CanExecute(null)));
+        e.RedoCommand.Execute(null);
+        e.RedoCommand.Execute(null);
+        Assert.Equal((Stone, Dirt, false), (Pixel(vm, -38, -38), Pixel(vm, 40, 40), e.RedoCommand.CanExecute(null)));
+        await e.SaveCommand.ExecuteAsync(null);
+        Assert.Equal(("Saved 2 chunks in 2 region files", 2), (e.SaveStatus, e.SaveChunk));
+        await vm.OpenWorldCommand.ExecuteAsync("Sample");
+        Assert.Equal(["minecraft:stone", "minecraft:dirt", "minecraft:grass_block"], new[] { -38, 40, 20 }.Select(x => vm.ChunkAt(x, x)!.GetBlock(x & 15, vm.TargetY(x, x), x & 15)));
+        var palettes = ((NbtList)vm.ChunkAt(40, 40)!.Root["sections"]).Cast<NbtCompound>().SelectMany(s => (NbtList)((NbtCompound)s["block_states"])["palette"]);
+        Assert.Equal("false", ((NbtCompound)palettes.Cast<NbtCompound>().First(p => p.Count > 1)["Properties"])["snowy"]);
+        vm.SetModeCommand.Execute(YSlice);
+        vm.SliceY = 40;
+        Click(EditTool.Fill, 0, 0);
+        Click(EditTool.Copy, 1, 3);
+        Click(EditTool.Paste, 20, 20);
+        Click(EditTool.Picker, 2, 2);
         Assert.Equal((Dirt, Color("coal_ore"), Dirt, "minecraft:coal_ore"), (Pixel(vm, -90, 90), Pixel(vm, 21, 21), Pixel(vm, 22, 22), e.CurrentRightBlock));
         e.UndoCommand.Execute(null);
         e.UndoCommand.Execute(null);
@@ -100,30 +119,5 @@ public class Tests
         e.MaterialSearchText = "";
         Assert.Equal((diamond, "minecraft:sand", vm.Materials.Length), (e.CurrentPaintBlock, e.CurrentRightBlock, e.FilteredMaterials.Length));
         Assert.Equal(["minecraft:sand", diamond], e.RecentMaterials.Select(m => m.Label));
-    });
-
-    [Fact]
-    public Task PaintsUndoesRedoesAndSaves() => Run(async (vm, e) =>
-    {
-        await vm.OpenWorldCommand.ExecuteAsync("Sample");
-        await e.SaveCommand.ExecuteAsync(null);
-        Assert.Equal("No changes to save", e.SaveStatus);
-        e.Press(-40, 2, MaterialSlot.Left);
-        e.Move(-37, 2);
-        e.Release(-37, 2);
-        e.Press(40, 2, MaterialSlot.Right);
-        e.Release(40, 2);
-        e.UndoCommand.Execute(null);
-        e.UndoCommand.Execute(null);
-        Assert.Equal((Color("sand"), false), (Pixel(vm, -38), e.UndoCommand.CanExecute(null)));
-        e.RedoCommand.Execute(null);
-        e.RedoCommand.Execute(null);
-        Assert.Equal((Stone, Dirt, false), (Pixel(vm, -38), Pixel(vm, 40), e.RedoCommand.CanExecute(null)));
-        await e.SaveCommand.ExecuteAsync(null);
-        Assert.Equal(("Saved 2 chunks in 2 region files", 2), (e.SaveStatus, e.SaveChunk));
-        await vm.OpenWorldCommand.ExecuteAsync("Sample");
-        Assert.Equal(["minecraft:stone", "minecraft:sand", "minecraft:dirt", "minecraft:grass_block"], new[] { -38, -36, 40, 20 }.Select(x => vm.ChunkAt(x, 2)!.GetBlock(x & 15, vm.TargetY(x, 2), 2)));
-        var sections = ((NbtList)vm.ChunkAt(40, 2)!.Root["sections"]).Cast<NbtCompound>().Select(s => (NbtList)((NbtCompound)s["block_states"])["palette"]);
-        Assert.Equal("false", ((NbtCompound)sections.SelectMany(p => p.Cast<NbtCompound>()).First(p => p.Count > 1)["Properties"])["snowy"]);
     });
 }

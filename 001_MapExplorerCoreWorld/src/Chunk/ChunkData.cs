@@ -7,41 +7,38 @@ public sealed class ChunkData
 {
     sealed record Section(NbtCompound States, NbtList Palette, int[] Blocks, string[] Biomes);
 
-    readonly Section?[] _sections;
-    readonly int _bottom;
+    readonly Dictionary<int, Section> _sections = [];
 
     public ChunkData(NbtCompound root)
     {
         Root = root;
         ChunkX = (int)root["xPos"];
         ChunkZ = (int)root["zPos"];
-        var found = new Dictionary<int, Section>();
         foreach (NbtCompound t in (NbtList)root["sections"])
             if (t.TryGetValue("block_states", out var bs) && bs is NbtCompound st && t["biomes"] is NbtCompound bio)
             {
                 var palette = (NbtList)st["palette"];
                 var biomes = ((NbtList)bio["palette"]).Cast<string>().ToArray();
-                found[(sbyte)t["Y"]] = new(st, palette, Unpack(st, 4096, Math.Max(4, Bits(palette.Count))),
+                _sections[(sbyte)t["Y"]] = new(st, palette, Unpack(st, 4096, Math.Max(4, Bits(palette.Count))),
                     Unpack(bio, 64, Bits(biomes.Length)).Select(i => biomes[i]).ToArray());
             }
-        _bottom = found.Count == 0 ? 0 : found.Keys.Min();
-        _sections = new Section?[found.Count == 0 ? 0 : found.Keys.Max() - _bottom + 1];
-        foreach (var (y, s) in found) _sections[y - _bottom] = s;
+        MinY = _sections.Count == 0 ? 0 : _sections.Keys.Min() * 16;
+        MaxY = _sections.Count == 0 ? -1 : _sections.Keys.Max() * 16 + 15;
     }
 
     public NbtCompound Root { get; }
     public int ChunkX { get; }
     public int ChunkZ { get; }
-    public int MinY => _bottom * 16;
-    public int MaxY => MinY + _sections.Length * 16 - 1;
+    public int MinY { get; }
+    public int MaxY { get; }
     public bool IsDirty { get; set; }
-    public IEnumerable<string> BlockNames => _sections.SelectMany(s => s?.Palette ?? []).Select(Name).Distinct();
+    public IEnumerable<string> BlockNames => _sections.Values.SelectMany(s => s.Palette).Select(Name).Distinct();
 
     public static bool IsAir(string name) => name is "minecraft:air" or "minecraft:cave_air" or "minecraft:void_air";
 
     static string Name(object entry) => (string)((NbtCompound)entry)["Name"];
 
-    Section? At(int y) => (y >> 4) - _bottom is var i && i >= 0 && i < _sections.Length ? _sections[i] : null;
+    Section? At(int y) => _sections.GetValueOrDefault(y >> 4);
 
     public string GetBlock(int x, int y, int z) => At(y) is { } s ? Name(s.Palette[s.Blocks[(y & 15) * 256 + z * 16 + x]]) : "minecraft:air";
 
@@ -66,8 +63,8 @@ public sealed class ChunkData
 
     public NbtCompound ToNbt()
     {
-        foreach (var s in _sections)
-            if (s?.Palette.Count > 1) s.States["data"] = Pack(s.Blocks, Math.Max(4, Bits(s.Palette.Count)));
+        foreach (var s in _sections.Values)
+            if (s.Palette.Count > 1) s.States["data"] = Pack(s.Blocks, Math.Max(4, Bits(s.Palette.Count)));
         return Root;
     }
 

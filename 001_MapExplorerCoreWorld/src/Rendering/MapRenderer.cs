@@ -9,8 +9,8 @@ public static class BlockColors
     static readonly Dictionary<string, uint> Blocks = new()
     {
         ["air"] = 0xFF101018, ["stone"] = 0xFF7D7D7D, ["deepslate"] = 0xFF4D4D55, ["bedrock"] = 0xFF2E2E2E, ["dirt"] = 0xFF86603E,
-        ["grass_block"] = 0xFF5D9B3A, ["sand"] = 0xFFDBD3A0, ["water"] = 0xFF3F6FE0, ["lava"] = 0xFFE0641A, ["snow_block"] = 0xFFF2F8F8,
-        ["oak_log"] = 0xFF6B5433, ["cobblestone"] = 0xFF6E6E6E, ["netherrack"] = 0xFF6F3535, ["end_stone"] = 0xFFDBDE9E,
+        ["grass_block"] = 0xFF5D9B3A, ["sand"] = 0xFFDBD3A0, ["water"] = 0xFF3F6FE0, ["lava"] = 0xFFE0641A,
+        ["cobblestone"] = 0xFF6E6E6E, ["netherrack"] = 0xFF6F3535, ["end_stone"] = 0xFFDBDE9E,
     };
 
     static readonly Dictionary<string, uint> Biomes = new() { ["plains"] = 0xFF8DB360, ["desert"] = 0xFFFA9418, ["ocean"] = 0xFF000070 };

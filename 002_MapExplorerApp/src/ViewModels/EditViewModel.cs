@@ -140,24 +140,18 @@ public sealed partial class EditViewModel(MainWindowViewModel main) : Observable
         RedoCommand.NotifyCanExecuteChanged();
     }
 
-    public static string Count(int n, string what) => $"{n} {what}{(n == 1 ? "" : "s")}";
-
     [RelayCommand]
     async Task Save()
     {
         var regions = main.Chunks.Values.Where(c => c.IsDirty).GroupBy(c => $"{main.RegionFolder}/r.{c.ChunkX >> 5}.{c.ChunkZ >> 5}.mca").ToArray();
-        int total = SaveTotal = regions.Sum(g => g.Count()), done = 0;
-        IProgress<int> progress = new Progress<int>(n => (SaveChunk, SaveProgressText) = (n, $"{n}/{total} chunks"));
-        SaveStatus = null;
-        await Task.Run(() =>
+        (SaveTotal, SaveChunk, SaveStatus) = (regions.Sum(g => g.Count()), 0, null);
+        foreach (var g in regions)
         {
-            foreach (var g in regions)
-            {
-                RegionFile.Write(g.Key, g);
-                foreach (var c in g) c.IsDirty = false;
-                progress.Report(done += g.Count());
-            }
-        });
-        SaveStatus = total == 0 ? "No changes to save" : $"Saved {Count(total, "chunk")} in {Count(regions.Length, "region file")}";
+            await Task.Run(() => RegionFile.Write(g.Key, g));
+            foreach (var c in g) c.IsDirty = false;
+            SaveChunk += g.Count();
+            SaveProgressText = $"{SaveChunk}/{SaveTotal} chunks";
+        }
+        SaveStatus = SaveTotal == 0 ? "No changes to save" : $"Saved {SaveTotal} chunks in {regions.Length} region file{(regions.Length > 1 ? "s" : "")}";
     }
 }

@@ -42,7 +42,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
     public OreOption[] OreOptions { get; } = [.. BlockColors.Ores.Select(o => new OreOption(o.Name, o.Suffix, BlockColorConverter.Brush(o.Color)))];
     public Dimension[] Dimensions { get; } = Enum.GetValues<Dimension>();
     public ConcurrentDictionary<(int ChunkX, int ChunkY), ChunkData> Chunks { get; private set; } = new();
-    public string[] Materials { get; private set; } = [];
+    public string[] Materials => [.. BlockColors.Names.Concat(_shown.SelectMany(c => c.BlockNames)).Distinct().Order()];
     public int Left { get; private set; }
     public int Top { get; private set; }
     public Task Loading { get; private set; } = Task.CompletedTask;
@@ -91,13 +91,12 @@ public sealed partial class MainWindowViewModel : ObservableObject
         }));
         Show(r.Chunks);
         Status = r.RegionCount == 0 ? $"No region files in {RegionFolder}"
-            : $"{EditViewModel.Count(r.Chunks.Count, "chunk")} from {EditViewModel.Count(r.RegionCount, "region")} in {r.ElapsedMs} ms";
+            : $"{r.Chunks.Count} chunks from {r.RegionCount} regions in {r.ElapsedMs} ms";
     }
 
     void Show(ConcurrentDictionary<(int ChunkX, int ChunkY), ChunkData> chunks)
     {
         _shown = [.. (Chunks = chunks).Values];
-        Materials = [.. BlockColors.Names.Concat(_shown.SelectMany(c => c.BlockNames)).Distinct().Order()];
         Edit.Filter();
         _pixels = [];
         if (_shown.Length > 0)
