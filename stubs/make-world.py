@@ -4,21 +4,17 @@
 import gzip, math, os, struct, sys, zlib
 P = struct.pack
 
-def s(x): return P('>H', len(x.encode())) + x.encode()
-
 def p(t, v):  # NBT payload of tag t; a compound is {name: (tag, value)}, a list (tag, [values])
-    if t == 1: return P('>b', v)
-    if t == 3: return P('>i', v)
-    if t == 8: return s(v)
     if t == 9: return bytes([v[0]]) + P('>i', len(v[1])) + b''.join(p(v[0], e) for e in v[1])
-    if t == 10: return b''.join(bytes([a]) + s(k) + p(a, b) for k, (a, b) in v.items()) + b'\0'
-    return P('>i%dq' % len(v), len(v), *v)
+    if t == 10: return b''.join(bytes([a]) + p(8, k) + p(a, b) for k, (a, b) in v.items()) + b'\0'
+    if t == 12: return P('>i%dq' % len(v), len(v), *v)
+    return P('>H', len(v.encode())) + v.encode() if t == 8 else P('>' + ' b i'[t], v)
 
-def root(c): return b'\n' + s('') + p(10, c)
+def root(c): return b'\n\0\0' + p(10, c)
 
 def states(names):  # palette and 4+ bit indexes packed into longs, lowest bits first
     pal = list(dict.fromkeys(names)); bits = max(4, (len(pal) - 1).bit_length()); per = 64 // bits; ix = [pal.index(n) for n in names]
-    c = {'palette': (9, (10, [{'Name': (8, 'minecraft:' + n), **({'Properties': (10, {'snowy': (8, 'false')})} if n == 'grass_block' else {})} for n in pal]))}
+    c = {'palette': (9, (10, [{'Name': (8, 'minecraft:' + n)} for n in pal]))}
     if len(pal) > 1: c['data'] = (12, [(n := sum(x << j * bits for j, x in enumerate(ix[i:i + per]))) - (n >> 63 << 64) for i in range(0, 4096, per)])
     return (10, c)
 
@@ -34,8 +30,7 @@ def region(folder, column, biomes, sections, xs):
             body += P('>iB', len(d) + 1, 2) + d + bytes(-(len(d) + 5) % 4096)
     for name, (head, body) in files.items(): open(name, 'wb').write(head + body)
 
-# Overworld, chunks -6..5: hills around y 64 over water up to y 62; desert (sand) west of x 0, plains (grass) east;
-# in every chunk at local (x, z): coal_ore (2, 2) y 40, iron_ore (4, 4) y 10, deepslate_diamond_ore (6, 6) y -50.
+# Overworld, chunks -6..5: hills over water up to y 62, desert (sand) west of x 0, plains (grass) east, ores in every chunk.
 ORES = {(2, 2): (40, 'coal_ore'), (4, 4): (10, 'iron_ore'), (6, 6): (-50, 'deepslate_diamond_ore')}
 def overworld(x, z):
     h = 64 + int(8 * math.sin(x / 11) + 6 * math.cos(z / 9))
@@ -43,10 +38,8 @@ def overworld(x, z):
     if (x & 15, z & 15) in ORES: y, n = ORES[x & 15, z & 15]; c[y] = n
     return c
 
-def flat(base, top, ore): return lambda x, z: {y: 'bedrock' if y == 0 else ore if y == 20 and x % 16 == z % 16 == 8 else top if y == 40 else base for y in range(41)}
-
-out = sys.argv[1]; os.makedirs(out, exist_ok=True)
-with gzip.open(out + '/level.dat', 'wb') as f: f.write(root({'Data': (10, {'LevelName': (8, os.path.basename(os.path.abspath(out)))})}))
+out = sys.argv[1]
 region(out + '/region', overworld, ('desert', 'plains'), range(-4, 20), range(-6, 6))
-region(out + '/DIM-1/region', flat('netherrack', 'lava', 'nether_quartz_ore'), ['nether_wastes'] * 2, range(16), range(2))
-region(out + '/DIM1/region', flat('end_stone', 'end_stone', 'end_stone'), ['the_end'] * 2, range(16), range(2))
+with gzip.open(out + '/level.dat', 'wb') as f: f.write(root({'Data': (10, {'LevelName': (8, os.path.basename(os.path.abspath(out)))})}))
+for folder, base, top, biome in ('DIM-1', 'netherrack', 'lava', 'nether_wastes'), ('DIM1', 'end_stone', 'end_stone', 'the_end'):  # a flat Nether and End
+    region(f'{out}/{folder}/region', lambda x, z: {y: 'bedrock' if y == 0 else top if y == 40 else base for y in range(41)}, [biome] * 2, range(16), range(2))

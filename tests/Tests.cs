@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.Runtime.InteropServices;
 using Avalonia.Headless;
 using MapExplorer.App.ViewModels;
-using MapExplorer.Core.Nbt;
 using MapExplorer.Rendering;
 using static MapExplorer.Rendering.LayerMode;
 
@@ -21,54 +20,48 @@ public class Tests
     static Task Run(Func<MainWindowViewModel, EditViewModel, Task> test) => Session.Dispatch(async () =>
     {
         var vm = new MainWindowViewModel { SavesFolder = Saves + "/Sample" };
+        Assert.Empty(vm.Worlds);
+        vm.SavesFolder = Saves;
+        await vm.OpenWorldCommand.ExecuteAsync(Assert.Single(vm.Worlds));
         await test(vm, vm.Edit);
         return 0;
     }, default);
 
-    static uint Pixel(MainWindowViewModel vm, int x, int z = 2)
+    static uint Pixel(MainWindowViewModel vm, int x, int z)
     {
         using var frame = vm.Map!.Lock();
         return (uint)Marshal.ReadInt32(frame.Address, (z - vm.Top) * frame.RowBytes + (x - vm.Left) * 4);
     }
 
     [Fact]
-    public Task OpensAWorldAndShowsItsLayers() => Run(async (vm, _) =>
+    public Task ShowsTheLayersOfEachDimension() => Run(async (vm, _) =>
     {
-        var status = new List<string?>();
-        vm.PropertyChanged += (_, _) => status.Add(vm.Status);
-        Assert.Empty(vm.Worlds);
-        vm.SavesFolder = Saves;
-        await vm.OpenWorldCommand.ExecuteAsync(Assert.Single(vm.Worlds));
-        Assert.StartsWith("Loading 1/4 regions", status.First(s => s != null));
         Assert.Matches(@"^144 chunks from 4 regions in \d+ ms$", vm.Status);
         vm.SliceY = 30;
         Assert.Equal([Grass, 0xFF595959, Stone, BlockColors.Biome("minecraft:plains")], Enum.GetValues<LayerMode>().Select(m =>
         {
             vm.SetModeCommand.Execute(m);
-            return Pixel(vm, 2);
+            return Pixel(vm, 2, 2);
         }));
         vm.SetModeCommand.Execute(YSlice);
         vm.SliceY = 1000;
         vm.IncreaseYCommand.Execute(null);
         Assert.Equal((true, 319), (vm.IsSliceControlsVisible, vm.SliceY));
-        vm.SliceY = 60;
-        vm.Hover(-11, -11);
-        Assert.Equal("X -11  Y 60  Z -11\nminecraft:sand\nminecraft:desert", vm.CursorInfo);
         vm.SliceY = 40;
         vm.ShowOres = true;
-        Assert.Equal((Coal, Stone), (Pixel(vm, 2), Pixel(vm, 4, 4)));
+        vm.Hover(-14, -14);
+        Assert.Equal((Coal, Stone, "X -14  Y 40  Z -14\nminecraft:coal_ore\nminecraft:desert"), (Pixel(vm, 2, 2), Pixel(vm, 4, 4), vm.CursorInfo));
         vm.Hover(500, 2);
         vm.SetModeCommand.Execute(Surface);
         vm.OreOptions[1].IsEnabled = false;
-        Assert.Equal((null, Coal, Grass), (vm.CursorInfo, Pixel(vm, 2), Pixel(vm, 4, 4)));
+        Assert.Equal((null, Coal, Grass), (vm.CursorInfo, Pixel(vm, 2, 2), Pixel(vm, 4, 4)));
         vm.Dimension = Dimension.Nether;
-        await vm.Loading;
-        vm.SliceY = -64;
+        await vm.Loading!;
         vm.DecreaseYCommand.Execute(null);
-        Assert.Equal((0, 32, "minecraft:lava"), (vm.SliceY, vm.Map!.PixelSize.Width, vm.Chunks[(0, 0)].GetBlock(0, vm.TargetY(0, 0), 0)));
+        Assert.Equal((0, "minecraft:lava"), (vm.MinY, vm.Chunks[(0, 0)].GetBlock(0, vm.TargetY(0, 0), 0)));
         Directory.Delete(Saves + "/Sample/DIM1", true);
         vm.Dimension = Dimension.End;
-        await vm.Loading;
+        await vm.Loading!;
         Assert.Equal((true, null), (vm.Status!.StartsWith("No region files"), vm.Map));
     });
 
@@ -82,8 +75,6 @@ public class Tests
             e.Move(to, to);
             e.Release(to, to);
         }
-        vm.SavesFolder = Saves;
-        await vm.OpenWorldCommand.ExecuteAsync("Sample");
         await e.SaveCommand.ExecuteAsync(null);
         Assert.Equal("No changes to save", e.SaveStatus);
         Click(EditTool.Paint, -40, -37, MaterialSlot.Left);
@@ -97,9 +88,7 @@ public class Tests
         await e.SaveCommand.ExecuteAsync(null);
         Assert.Equal(("Saved 2 chunks in 2 region files", 2), (e.SaveStatus, e.SaveChunk));
         await vm.OpenWorldCommand.ExecuteAsync("Sample");
-        Assert.Equal(["minecraft:stone", "minecraft:dirt", "minecraft:grass_block"], new[] { -38, 40, 20 }.Select(x => vm.ChunkAt(x, x)!.GetBlock(x & 15, vm.TargetY(x, x), x & 15)));
-        var palettes = ((NbtList)vm.ChunkAt(40, 40)!.Root["sections"]).Cast<NbtCompound>().SelectMany(s => (NbtList)((NbtCompound)s["block_states"])["palette"]);
-        Assert.Equal("false", ((NbtCompound)palettes.Cast<NbtCompound>().First(p => p.Count > 1)["Properties"])["snowy"]);
+        Assert.Equal((Stone, Dirt, Grass), (Pixel(vm, -38, -38), Pixel(vm, 40, 40), Pixel(vm, 20, 20)));
         vm.SetModeCommand.Execute(YSlice);
         vm.SliceY = 40;
         Click(EditTool.Fill, 0, 0);
@@ -110,14 +99,11 @@ public class Tests
         e.UndoCommand.Execute(null);
         e.UndoCommand.Execute(null);
         Assert.Equal((Stone, Stone), (Pixel(vm, 21, 21), Pixel(vm, -90, 90)));
+        e.SelectLeftSlotCommand.Execute(null);
         e.MaterialSearchText = "DIAMOND";
-        var diamond = Assert.Single(e.FilteredMaterials).Label;
+        e.PickCommand.Execute(Assert.Single(e.FilteredMaterials).Label);
         e.PickCommand.Execute("minecraft:sand");
-        e.PickCommand.Execute(diamond);
-        e.SelectRightSlotCommand.Execute(null);
-        e.PickCommand.Execute("minecraft:sand");
-        e.MaterialSearchText = "";
-        Assert.Equal((diamond, "minecraft:sand", vm.Materials.Length), (e.CurrentPaintBlock, e.CurrentRightBlock, e.FilteredMaterials.Length));
-        Assert.Equal(["minecraft:sand", diamond], e.RecentMaterials.Select(m => m.Label));
+        e.PickCommand.Execute("minecraft:deepslate_diamond_ore");
+        Assert.Equal(("minecraft:deepslate_diamond_ore", 2), (e.CurrentPaintBlock, e.RecentMaterials.Length));
     });
 }

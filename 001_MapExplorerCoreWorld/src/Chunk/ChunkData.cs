@@ -1,4 +1,3 @@
-using System.Numerics;
 using MapExplorer.Core.Nbt;
 
 namespace MapExplorer.Core.Chunk;
@@ -15,15 +14,15 @@ public sealed class ChunkData
         ChunkX = (int)root["xPos"];
         ChunkZ = (int)root["zPos"];
         foreach (NbtCompound t in (NbtList)root["sections"])
-            if (t.TryGetValue("block_states", out var bs) && bs is NbtCompound st && t["biomes"] is NbtCompound bio)
+            if (t.GetValueOrDefault("block_states") is NbtCompound st && t["biomes"] is NbtCompound bio)
             {
                 var palette = (NbtList)st["palette"];
                 var biomes = ((NbtList)bio["palette"]).Cast<string>().ToArray();
                 _sections[(sbyte)t["Y"]] = new(st, palette, Unpack(st, 4096, Math.Max(4, Bits(palette.Count))),
                     Unpack(bio, 64, Bits(biomes.Length)).Select(i => biomes[i]).ToArray());
             }
-        MinY = _sections.Count == 0 ? 0 : _sections.Keys.Min() * 16;
-        MaxY = _sections.Count == 0 ? -1 : _sections.Keys.Max() * 16 + 15;
+        MinY = _sections.Keys.DefaultIfEmpty().Min() * 16;
+        MaxY = _sections.Keys.DefaultIfEmpty(-1).Max() * 16 + 15;
     }
 
     public NbtCompound Root { get; }
@@ -68,7 +67,7 @@ public sealed class ChunkData
         return Root;
     }
 
-    static int Bits(int count) => count <= 1 ? 0 : 32 - BitOperations.LeadingZeroCount((uint)count - 1);
+    static int Bits(int count) => (int)Math.Ceiling(Math.Log2(count));
 
     static int[] Unpack(NbtCompound c, int n, int bits)
     {

@@ -10,10 +10,10 @@ public static class BlockColors
     {
         ["air"] = 0xFF101018, ["stone"] = 0xFF7D7D7D, ["deepslate"] = 0xFF4D4D55, ["bedrock"] = 0xFF2E2E2E, ["dirt"] = 0xFF86603E,
         ["grass_block"] = 0xFF5D9B3A, ["sand"] = 0xFFDBD3A0, ["water"] = 0xFF3F6FE0, ["lava"] = 0xFFE0641A,
-        ["cobblestone"] = 0xFF6E6E6E, ["netherrack"] = 0xFF6F3535, ["end_stone"] = 0xFFDBDE9E,
+        ["netherrack"] = 0xFF6F3535, ["end_stone"] = 0xFFDBDE9E,
     };
 
-    static readonly Dictionary<string, uint> Biomes = new() { ["plains"] = 0xFF8DB360, ["desert"] = 0xFFFA9418, ["ocean"] = 0xFF000070 };
+    static readonly Dictionary<string, uint> Biomes = new() { ["plains"] = 0xFF8DB360, ["desert"] = 0xFFFA9418 };
 
     public static readonly (string Name, string Suffix, uint Color)[] Ores =
     [
@@ -40,7 +40,6 @@ public static class BlockColors
 
 public static class MapRenderer
 {
-    /// <summary>One pixel per block column into an ARGB buffer whose pixel 0 is block (left, top).</summary>
     public static void RenderChunk(ChunkData c, LayerMode mode, int sliceY, IReadOnlyCollection<string> oreSuffixes,
         int[] pixels, int width, int left, int top)
     {

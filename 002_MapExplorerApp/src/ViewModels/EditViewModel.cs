@@ -85,9 +85,9 @@ public sealed partial class EditViewModel(MainWindowViewModel main) : Observable
     public void Move(int x, int z)
     {
         if (Tool != EditTool.Paint || _step == null) return;
-        int n = Math.Max(Math.Abs(x - _start.X), Math.Abs(z - _start.Z)), d = Math.Max(n, 1);
-        main.Redraw(Enumerable.Range(n == 0 ? 0 : 1, d)
-            .Select(i => Set(_start.X + (x - _start.X) * i / d, _start.Z + (z - _start.Z) * i / d, _block)).OfType<ChunkData>().Distinct().ToArray());
+        for (int n = Math.Max(Math.Abs(x - _start.X), Math.Abs(z - _start.Z)), d = Math.Max(n, 1), i = n > 0 ? 1 : 0; i <= n; i++)
+            Set(_start.X + (x - _start.X) * i / d, _start.Z + (z - _start.Z) * i / d, _block);
+        main.Redraw(_step.Select(c => c.Chunk).Distinct().ToArray());
         _start = (x, z);
     }
 
@@ -102,9 +102,9 @@ public sealed partial class EditViewModel(MainWindowViewModel main) : Observable
         }
         if (_step is { Count: > 0 })
         {
-            _undo.Push(_step);
             _redo.Clear();
-            Apply(_step, c => c.New);
+            _redo.Push(_step);
+            Redo();
         }
         _step = null;
     }
@@ -118,22 +118,13 @@ public sealed partial class EditViewModel(MainWindowViewModel main) : Observable
         return c;
     }
 
-    [RelayCommand(CanExecute = nameof(CanUndo))]
-    void Undo()
-    {
-        _redo.Push(_undo.Pop());
-        Apply(_redo.Peek(), c => c.Old);
-    }
+    [RelayCommand(CanExecute = nameof(CanUndo))] void Undo() => Apply(_undo, _redo, c => c.Old);
+    [RelayCommand(CanExecute = nameof(CanRedo))] void Redo() => Apply(_redo, _undo, c => c.New);
 
-    [RelayCommand(CanExecute = nameof(CanRedo))]
-    void Redo()
+    void Apply(Stack<List<Change>> from, Stack<List<Change>> to, Func<Change, string> block)
     {
-        _undo.Push(_redo.Pop());
-        Apply(_undo.Peek(), c => c.New);
-    }
-
-    void Apply(List<Change> step, Func<Change, string> block)
-    {
+        var step = from.Pop();
+        to.Push(step);
         foreach (var c in step) c.Chunk.SetBlock(c.X, c.Y, c.Z, block(c));
         main.Redraw(step.Select(c => c.Chunk).Distinct());
         UndoCommand.NotifyCanExecuteChanged();

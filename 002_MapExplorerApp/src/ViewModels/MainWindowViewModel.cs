@@ -14,7 +14,7 @@ namespace MapExplorer.App.ViewModels;
 
 public sealed partial class MainWindowViewModel : ObservableObject
 {
-    [ObservableProperty] AppPhase _phase;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(IsMap))] AppPhase _phase;
     [ObservableProperty] string _savesFolder = Path.Combine(Environment.GetFolderPath(OperatingSystem.IsWindows()
         ? Environment.SpecialFolder.ApplicationData : Environment.SpecialFolder.UserProfile), ".minecraft", "saves");
     [ObservableProperty] string[] _worlds = [];
@@ -45,22 +45,16 @@ public sealed partial class MainWindowViewModel : ObservableObject
     public string[] Materials => [.. BlockColors.Names.Concat(_shown.SelectMany(c => c.BlockNames)).Distinct().Order()];
     public int Left { get; private set; }
     public int Top { get; private set; }
-    public Task Loading { get; private set; } = Task.CompletedTask;
+    public Task? Loading { get; private set; }
+    public bool IsMap => Phase == AppPhase.Map;
     public bool IsSurfaceMode => Mode == LayerMode.Surface;
     public bool IsHeightmapMode => Mode == LayerMode.Heightmap;
     public bool IsYSliceMode => Mode == LayerMode.YSlice;
     public bool IsBiomeMode => Mode == LayerMode.Biome;
-    public bool IsSliceControlsVisible => Mode == LayerMode.YSlice;
-    public string RegionFolder => Path.Combine(_world, Dimension switch { Dimension.Nether => "DIM-1", Dimension.End => "DIM1", _ => "" }, "region");
+    public bool IsSliceControlsVisible => IsYSliceMode;
+    public string RegionFolder => Path.Combine(_world, new[] { "", "DIM-1", "DIM1" }[(int)Dimension], "region");
 
-    public int SliceY
-    {
-        get => _sliceY;
-        set
-        {
-            if (SetProperty(ref _sliceY, Math.Clamp(value, MinY, MaxY))) Redraw();
-        }
-    }
+    public int SliceY { get => _sliceY; set { if (SetProperty(ref _sliceY, Math.Clamp(value, MinY, MaxY))) Redraw(); } }
 
     partial void OnSavesFolderChanged(string value) => Worlds = Directory.Exists(value)
         ? [.. Directory.GetDirectories(value).Where(d => File.Exists(d + "/level.dat")).Select(d => Path.GetFileName(d)).Order()] : [];
@@ -89,7 +83,6 @@ public sealed partial class MainWindowViewModel : ObservableObject
             Status = $"Loading {p.LoadedRegions}/{p.TotalRegions} regions, {p.LoadedChunks} chunks";
             Show(p.Chunks);
         }));
-        Show(r.Chunks);
         Status = r.RegionCount == 0 ? $"No region files in {RegionFolder}"
             : $"{r.Chunks.Count} chunks from {r.RegionCount} regions in {r.ElapsedMs} ms";
     }

@@ -20,6 +20,6 @@ public partial class MainWindow : Window
     }
 
     MainWindowViewModel Vm => (MainWindowViewModel)DataContext!;
-    int X(PointerEventArgs e) => Vm.Left + (int)Math.Floor(e.GetPosition(MapImage).X);
-    int Z(PointerEventArgs e) => Vm.Top + (int)Math.Floor(e.GetPosition(MapImage).Y);
+    int X(PointerEventArgs e) => Vm.Left + (int)e.GetPosition(MapImage).X;
+    int Z(PointerEventArgs e) => Vm.Top + (int)e.GetPosition(MapImage).Y;
 }
