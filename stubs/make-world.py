@@ -41,5 +41,5 @@ def overworld(x, z):
 out = sys.argv[1]
 region(out + '/region', overworld, ('desert', 'plains'), range(-4, 20), range(-6, 6))
 with gzip.open(out + '/level.dat', 'wb') as f: f.write(root({'Data': (10, {'LevelName': (8, os.path.basename(os.path.abspath(out)))})}))
-for folder, base, top, biome in ('DIM-1', 'netherrack', 'lava', 'nether_wastes'), ('DIM1', 'end_stone', 'end_stone', 'the_end'):  # a flat Nether and End
+for folder, base, top, biome in ('DIM-1', 'netherrack', 'lava', 'nether_wastes'), ('DIM1', 'end_stone', 'end_stone', 'the_end'):
     region(f'{out}/{folder}/region', lambda x, z: {y: 'bedrock' if y == 0 else top if y == 40 else base for y in range(41)}, [biome] * 2, range(16), range(2))

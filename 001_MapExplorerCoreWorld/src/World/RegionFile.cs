@@ -21,7 +21,6 @@ public static class RegionFile
             }
     }
 
-    /// <summary>Replaces the given chunks in the file and keeps every other chunk.</summary>
     public static void Write(string path, IEnumerable<ChunkData> chunks)
     {
         var all = (File.Exists(path) ? Read(path) : []).ToDictionary(c => (c.ChunkX, c.ChunkZ));
