@@ -85,9 +85,10 @@ public sealed partial class EditViewModel(MainWindowViewModel main) : Observable
     public void Move(int x, int z)
     {
         if (Tool != EditTool.Paint || _step == null) return;
+        int before = _step.Count;
         for (int n = Math.Max(Math.Abs(x - _start.X), Math.Abs(z - _start.Z)), d = Math.Max(n, 1), i = n > 0 ? 1 : 0; i <= n; i++)
             Set(_start.X + (x - _start.X) * i / d, _start.Z + (z - _start.Z) * i / d, _block);
-        main.Redraw(_step.Select(c => c.Chunk).Distinct().ToArray());
+        main.Redraw(_step.Skip(before).Select(c => c.Chunk).Distinct().ToArray());
         _start = (x, z);
     }
 
