@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Runtime.InteropServices;
+using Avalonia;
 using Avalonia.Headless;
 using MapExplorer.App.ViewModels;
 using MapExplorer.Rendering;
@@ -10,14 +11,16 @@ namespace MapExplorer.Tests;
 public class Tests
 {
     static readonly string Saves = Directory.CreateTempSubdirectory().FullName;
-    static readonly HeadlessUnitTestSession Session = HeadlessUnitTestSession.StartNew(typeof(App.App));
+    static HeadlessUnitTestSession Session;
     static readonly uint Coal = BlockColors.Ores[0].Color, Stone = Color("stone"), Grass = Color("grass_block"), Dirt = Color("dirt");
+
+    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App.App>().UseSkia().UseHeadless(new() { UseHeadlessDrawing = false });
 
     static Tests() => Process.Start("python3", [AppContext.BaseDirectory + "../../../../stubs/make-world.py", Saves + "/Sample"]).WaitForExit();
 
     static uint Color(string block) => BlockColors.Get("minecraft:" + block);
 
-    static Task Run(Func<MainWindowViewModel, EditViewModel, Task> test) => Session.Dispatch(async () =>
+    static Task Run(Func<MainWindowViewModel, EditViewModel, Task> test) => (Session ??= HeadlessUnitTestSession.StartNew(typeof(Tests))).Dispatch(async () =>
     {
         var vm = new MainWindowViewModel { SavesFolder = Saves + "/Sample" };
         Assert.Empty(vm.Worlds);

@@ -110,13 +110,12 @@ public sealed partial class EditViewModel(MainWindowViewModel main) : Observable
         _step = null;
     }
 
-    ChunkData? Set(int x, int z, string? block, int? y = null)
+    void Set(int x, int z, string? block, int? y = null)
     {
         int at = y ?? main.TargetY(x, z);
-        if (block == null || main.ChunkAt(x, z) is not { } c || c.GetBlock(x & 15, at, z & 15) is var old && old == block) return null;
+        if (block == null || main.ChunkAt(x, z) is not { } c || c.GetBlock(x & 15, at, z & 15) is var old && old == block) return;
         c.SetBlock(x & 15, at, z & 15, block);
         _step!.Add(new(c, x & 15, at, z & 15, old, block));
-        return c;
     }
 
     [RelayCommand(CanExecute = nameof(CanUndo))] void Undo() => Apply(_undo, _redo, c => c.Old);

@@ -83,6 +83,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             Status = $"Loading {p.LoadedRegions}/{p.TotalRegions} regions, {p.LoadedChunks} chunks";
             Show(p.Chunks);
         }));
+        await Task.Yield(); // runs after the last progress report
         Status = r.RegionCount == 0 ? $"No region files in {RegionFolder}"
             : $"{r.Chunks.Count} chunks from {r.RegionCount} regions in {r.ElapsedMs} ms";
     }
