@@ -41,7 +41,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
     public EditViewModel Edit { get; }
     public OreOption[] OreOptions { get; } = [.. BlockColors.Ores.Select(o => new OreOption(o.Name, o.Suffix, BlockColorConverter.Brush(o.Color)))];
     public Dimension[] Dimensions { get; } = Enum.GetValues<Dimension>();
-    public ConcurrentDictionary<(int ChunkX, int ChunkY), ChunkData> Chunks { get; private set; } = new();
+    public ConcurrentDictionary<(int ChunkX, int ChunkZ), ChunkData> Chunks { get; private set; } = new();
     public string[] Materials => [.. BlockColors.Names.Concat(_shown.SelectMany(c => c.BlockNames)).Distinct().Order()];
     public int Left { get; private set; }
     public int Top { get; private set; }
@@ -88,7 +88,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             : $"{r.Chunks.Count} chunks from {r.RegionCount} regions in {r.ElapsedMs} ms";
     }
 
-    void Show(ConcurrentDictionary<(int ChunkX, int ChunkY), ChunkData> chunks)
+    void Show(ConcurrentDictionary<(int ChunkX, int ChunkZ), ChunkData> chunks)
     {
         _shown = [.. (Chunks = chunks).Values];
         Edit.Filter();

@@ -47,7 +47,7 @@ public static class RegionLoader
     {
         var watch = Stopwatch.StartNew();
         var files = Directory.Exists(regionFolder) ? Directory.GetFiles(regionFolder, "r.*.mca") : [];
-        var chunks = new ConcurrentDictionary<(int ChunkX, int ChunkY), ChunkData>();
+        var chunks = new ConcurrentDictionary<(int ChunkX, int ChunkZ), ChunkData>();
         int done = 0;
         await Task.Run(() => Parallel.ForEach(files, file =>
         {

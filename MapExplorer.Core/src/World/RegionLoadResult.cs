@@ -6,11 +6,11 @@ namespace MapExplorer.Core.World;
 /// <summary>
 ///     Result of loading all chunks from region files.
 /// </summary>
-/// <param name="Chunks">Dictionary keyed by (chunkX, chunkY) containing all loaded chunks.</param>
+/// <param name="Chunks">Dictionary keyed by (chunkX, chunkZ) containing all loaded chunks.</param>
 /// <param name="ElapsedMs">Total time taken to load all chunks in milliseconds.</param>
 /// <param name="RegionCount">Total number of region files processed.</param>
 public sealed record LoadResult(
-    ConcurrentDictionary<(int ChunkX, int ChunkY), ChunkData> Chunks,
+    ConcurrentDictionary<(int ChunkX, int ChunkZ), ChunkData> Chunks,
     long ElapsedMs,
     int RegionCount
 );
@@ -26,5 +26,5 @@ public sealed record LoadProgress(
     int LoadedRegions,
     int TotalRegions,
     int LoadedChunks,
-    ConcurrentDictionary<(int ChunkX, int ChunkY), ChunkData> Chunks
+    ConcurrentDictionary<(int ChunkX, int ChunkZ), ChunkData> Chunks
 );
