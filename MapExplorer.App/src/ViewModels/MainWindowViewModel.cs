@@ -42,7 +42,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
     public OreOption[] OreOptions { get; } = [.. BlockColors.Ores.Select(o => new OreOption(o.Name, o.Suffix, BlockColorConverter.Brush(o.Color)))];
     public Dimension[] Dimensions { get; } = Enum.GetValues<Dimension>();
     public ConcurrentDictionary<(int ChunkX, int ChunkZ), ChunkData> Chunks { get; private set; } = new();
-    public string[] Materials => [.. BlockColors.Names.Concat(_shown.SelectMany(c => c.BlockNames)).Distinct().Order()];
+    public string[] Materials { get; private set; } = [];
     public int Left { get; private set; }
     public int Top { get; private set; }
     public Task? Loading { get; private set; }
@@ -91,6 +91,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
     void Show(ConcurrentDictionary<(int ChunkX, int ChunkZ), ChunkData> chunks)
     {
         _shown = [.. (Chunks = chunks).Values];
+        Materials = [.. BlockColors.Names.Concat(_shown.SelectMany(c => c.BlockNames)).Distinct().Order()];
         Edit.Filter();
         _pixels = [];
         if (_shown.Length > 0)
